@@ -1,0 +1,100 @@
+using NorveFen.Models;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace NorveFen.Extensions
+{
+    public class QXSQLHelper
+    {
+        public static string MakeInOrEqSQL(
+            string values, string colname = "", bool isQuoteString = true)
+        {
+            var text = isQuoteString ? values.Replace("'", "''").Replace(",", "','") : values;
+            if (values.IndexOf(",") != -1)
+            {
+                text = isQuoteString ? $"in('{text}')" : $"in({text})";
+            }
+            else
+            {
+                text = isQuoteString ? $"='{text}'" : $"={text}";
+            }
+            if (!string.IsNullOrEmpty(colname))
+            {
+                return colname + " " + text;
+            }
+            return text;
+        }
+
+        public static string JoinString(
+            string[] values, bool isQuoteString = true)
+        {
+            var strRet = string.Join(",", values);
+            return isQuoteString ? strRet.Replace("'", "''").Replace(",", "','") : strRet;
+        }
+
+        public static string JoinString<T>(
+            List<T> values, bool isQuoteString = true)
+        {
+            var strRet = string.Join(",", values);
+            return isQuoteString ? strRet.Replace("'", "''").Replace(",", "','") : strRet;
+        }
+
+        public static string MakeInOrEqSQL(string[] values,
+            string colname = "", bool isQuoteString = true)
+        {
+            var strRet = string.Join(",", values);
+            return MakeInOrEqSQL(strRet, colname, isQuoteString);
+        }
+
+        public static string MakeInOrEqSQL<T>(List<T> values,
+            string colname = "", bool isQuoteString = true)
+        {
+            var strRet = string.Join(",", values);
+            return MakeInOrEqSQL(strRet, colname, isQuoteString);
+        }
+
+        public static string FillPrefix(string text, string prefix = "")
+        {
+            if (string.IsNullOrEmpty(prefix))
+            {
+                return text;
+            }
+            if (text.IndexOf(",") == -1)
+            {
+                return prefix + "." + text;
+            }
+            text = text.Replace(" ", "");
+            return prefix + "." + text.Replace(",", "," + prefix + ".");
+        }
+
+        public static string JoinCondition(string[] conditions,
+            string joinOperator = "and")
+        {
+            return string.Join($" {joinOperator} ", conditions);
+        }
+
+        public static string JoinCondition<T>(List<T> conditions,
+            string joinOperator = "and")
+        {
+            return string.Join($" {joinOperator} ", conditions);
+        }
+        
+        public static string MakeLimitOffsetSQL(
+            int pageIndex = 0, int pageSize = 30, 
+            QXDBServer dbServer = QXDBServer.Default)
+        {
+            if (dbServer == QXDBServer.PostgreSQL || 
+                dbServer == QXDBServer.SQLite)
+            {
+                return $" LIMIT {pageSize} OFFSET {pageIndex * pageSize}";
+            }
+            if (dbServer == QXDBServer.SQLServer)
+            {
+                return $" OFFSET {pageIndex * pageSize} ROWS " +
+                    $"FETCH NEXT {pageSize} ROWS ONLY";
+            }
+            return "";
+        }
+    }
+}
