@@ -550,6 +550,16 @@ public class QXSQLite : QXDBConnection
             throw;
         }
     }
+
+    public override Task<int?> ExePgSQLWithReturnAsync(string sqlCommand, Func<DbDataReader, Task> readAction, List<(string Name, object Value)> parameterList = null)
+    {
+        throw new Exception("ExePgSQLWithReturnAsync is only for PostgreSQL database");
+    }
+
+    public override Task<DbDataReader> ExePgSQLWithReturnReaderAsync(string sqlCommand, List<(string Name, object Value)> parameterList = null)
+    {
+        throw new Exception("ExePgSQLWithReturnReaderAsync is only for PostgreSQL database");
+    }
 }
 
 public class QXSQLServer : QXDBConnection
@@ -1068,6 +1078,16 @@ public class QXSQLServer : QXDBConnection
             await QXLog.AddErrLogAsync(ex.Message);
             throw;
         }
+    }
+
+    public override Task<int?> ExePgSQLWithReturnAsync(string sqlCommand, Func<DbDataReader, Task> readAction, List<(string Name, object Value)> parameterList = null)
+    {
+        throw new Exception("ExePgSQLWithReturnAsync is only for PostgreSQL database");
+    }
+
+    public override Task<DbDataReader> ExePgSQLWithReturnReaderAsync(string sqlCommand, List<(string Name, object Value)> parameterList = null)
+    {
+        throw new Exception("ExePgSQLWithReturnReaderAsync is only for PostgreSQL database");
     }
 }
 

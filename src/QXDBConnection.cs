@@ -34,12 +34,12 @@ namespace NorveFen
         /// <summary>
         /// Gets data reader.
         /// </summary>
-        public abstract DbDataReader GetDataReader(string sqlCommand, List<(string name, object value)>? parameterList = null);
+        public abstract DbDataReader GetDataReader(string sqlCommand, List<(string Name, object Value)>? parameterList = null);
 
         /// <summary>
         /// Get native reader asynchronously.
         /// </summary>
-        public abstract Task<DbDataReader> GetDataReaderAsync(string sqlCommand, List<(string name, object value)>? parameterList = null);
+        public abstract Task<DbDataReader> GetDataReaderAsync(string sqlCommand, List<(string Name, object Value)>? parameterList = null);
 
         /// <summary>
         /// Gets DbConnection.
@@ -54,32 +54,32 @@ namespace NorveFen
         /// <summary>
         /// Executes SQL.
         /// </summary>
-        public abstract int ExeSQLCommand(string sqlCommand, List<(string name, object value)>? parameterList = null);
+        public abstract int ExeSQLCommand(string sqlCommand, List<(string Name, object Value)>? parameterList = null);
 
         /// <summary>
         /// Executes SQL and returns affected rows count using native DB command.
         /// </summary>
-        public abstract int ExeSQLCommandEx(string sqlCommand, List<(string name, object value)>? parameterList = null);
+        public abstract int ExeSQLCommandEx(string sqlCommand, List<(string Name, object Value)>? parameterList = null);
 
         /// <summary>
         /// Executes SQL asynchronously and returns affected rows count.
         /// </summary>
-        public abstract Task<int> ExeSQLCommandAsync(string sqlCommand, List<(string name, object value)>? parameterList = null);
+        public abstract Task<int> ExeSQLCommandAsync(string sqlCommand, List<(string Name, object Value)>? parameterList = null);
 
         /// <summary>
         /// Executes SQL asynchronously and returns a single value.
         /// </summary>
-        public abstract Task<object?> ExeScalarAsync(string sqlCommand, List<(string name, object value)>? parameterList = null);
+        public abstract Task<object?> ExeScalarAsync(string sqlCommand, List<(string Name, object Value)>? parameterList = null);
 
         /// <summary>
         /// Executes PostgreSQL query and reads result with DbDataReader asynchronously.
         /// </summary>
-        public abstract Task<int?> ExePgSQLWithReturnAsync(string sqlCommand, Func<DbDataReader, Task> readAction, List<(string name, object value)>? parameterList = null);
+        public abstract Task<int?> ExePgSQLWithReturnAsync(string sqlCommand, Func<DbDataReader, Task> readAction, List<(string Name, object Value)>? parameterList = null);
 
         /// <summary>
         /// Executes PostgreSQL query and returns native DbDataReader asynchronously.
         /// </summary>
-        public abstract Task<DbDataReader?> ExePgSQLWithReturnReaderAsync(string sqlCommand, List<(string name, object value)>? parameterList = null);
+        public abstract Task<DbDataReader?> ExePgSQLWithReturnReaderAsync(string sqlCommand, List<(string Name, object Value)>? parameterList = null);
 
         /// <summary>
         /// Executes SQL array.

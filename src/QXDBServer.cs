@@ -10,6 +10,7 @@ namespace NorveFen
         SQLServer,
         PostgreSQL,
         SQLite,
-        MariaDB
+        MariaDB,
+        Oracle
     }
 }

@@ -7,45 +7,6 @@ using System.Threading.Tasks;
 
 namespace NorveFen;
 /// <summary>
-/// Common surface for each database backend. The -100 and null results for an empty command or a
-/// closed connection follow the PostgreSQL implementation.
-/// </summary>
-public abstract class QXDBConnection
-{
-    public string ConnectionString { set; get; } = "";
-    public bool WriteSQLLog { get; set; } = false;
-
-    public abstract bool Open(string connectionString = "");
-    public abstract Task<bool> OpenAsync(string connectionString = "");
-
-    public abstract bool Close();
-    public abstract bool IsOpen();
-
-    public abstract int ExeSQLCommand(string sqlCommand, List<(string, object)>? parameterList = null);
-    public abstract int ExeSQLCommandEx(string sqlCommand, List<(string, object)>? parameterList = null);
-    public abstract Task<int> ExeSQLCommandAsync(string sqlCommand, List<(string, object)>? parameterList = null);
-
-    public abstract Task<object?> ExeScalarAsync(string sqlCommand, List<(string, object)>? parameterList = null);
-
-    public abstract Task<int?> ExePgSQLWithReturnAsync(string sqlCommand, Func<System.Data.Common.DbDataReader, Task> readAction, List<(string, object)>? parameterList = null);
-    public abstract Task<System.Data.Common.DbDataReader?> ExePgSQLWithReturnReaderAsync(string sqlCommand, List<(string, object)>? parameterList = null);
-
-    public abstract void NewTransaction();
-    public abstract void DelTransaction();
-    public abstract void CommitTransaction();
-    public abstract void RollbackTransaction();
-    public abstract int ExecuteSQLArray(ArrayList sqlArray, out string errorText);
-
-    public abstract System.Data.Common.DbCommand GetCommand();
-    public abstract System.Data.Common.DbConnection GetConnection();
-
-    public abstract System.Data.Common.DbTransaction? GetDbTransaction();
-
-    public abstract System.Data.Common.DbDataReader? GetDataReader(string sqlCommand, List<(string, object)>? parameterList = null);
-    public abstract Task<System.Data.Common.DbDataReader?> GetDataReaderAsync(string sqlCommand, List<(string, object)>? parameterList = null);
-}
-
-/// <summary>
 /// Maps QXDBServer values to names and back; unknown names and unknown values both fall back to
 /// Default and "".
 /// </summary>

@@ -659,7 +659,7 @@ public class QXSQLToDataPack
         {
             if (string.IsNullOrEmpty(ConnectionString))
                 ConnectionString = QXVar.SQLConnectionString;
-            if (DBServer == QXDBServer.None)
+            if (DBServer == QXDBServer.Default)
                 DBServer = QXVar.DefaultDBServer;
             using (QXDB qxdb = new QXDB(ConnectionString, DBServer))
             {

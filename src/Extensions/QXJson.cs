@@ -60,25 +60,25 @@ namespace NorveFen.Extensions
                                             // Stored JSON text is tried first as an object, then
                                             // as an array; text that parses as neither is kept as
                                             // the plain value.
-                                            if (jsonValue.Value.type == QXDBType.Json || jsonValue.Value.type == QXDBType.JsonB)
+                                            if (jsonValue.Value.DBType == QXDBType.Json || jsonValue.Value.DBType == QXDBType.JsonB)
                                             {
-                                                if (QXSQLToJson.TryConvertToJson<JsonObject>(jsonValue.Value.value.GetValue<string>(), out var jsonObj))
+                                                if (QXSQLToJson.TryConvertToJson<JsonObject>(jsonValue.Value.Value.GetValue<string>(), out var jsonObj))
                                                 {
                                                     resultJson.Add(jsonName, jsonObj);
                                                     continue;
                                                 }
-                                                if (QXSQLToJson.TryConvertToJson<JsonArray>(jsonValue.Value.value.GetValue<string>(), out var jsonArray))
+                                                if (QXSQLToJson.TryConvertToJson<JsonArray>(jsonValue.Value.Value.GetValue<string>(), out var jsonArray))
                                                 {
                                                     resultJson.Add(jsonName, jsonArray);
                                                     continue;
                                                 }
-                                                resultJson.Add(jsonName, jsonValue?.value);
+                                                resultJson.Add(jsonName, jsonValue?.Value);
                                                 continue;
                                             }
                                         }
                                         // Non-JSON values, and values the helper returned as null,
                                         // are added as is.
-                                        resultJson.Add(jsonName, jsonValue?.value);
+                                        resultJson.Add(jsonName, jsonValue?.Value);
                                     }
 
                                 }
@@ -102,23 +102,23 @@ namespace NorveFen.Extensions
                                     var jsonValue = QXSQLToJson.CreateJsonValue(dbr, i, opt.NullAsEmptyString);
                                     if (jsonValue != null)
                                     {
-                                        if (jsonValue.Value.type == QXDBType.Json || jsonValue.Value.type == QXDBType.JsonB)
+                                        if (jsonValue.Value.DBType == QXDBType.Json || jsonValue.Value.DBType == QXDBType.JsonB)
                                         {
-                                            if (QXSQLToJson.TryConvertToJson<JsonObject>(jsonValue.Value.value.GetValue<string>(), out var jsonObj))
+                                            if (QXSQLToJson.TryConvertToJson<JsonObject>(jsonValue.Value.Value.GetValue<string>(), out var jsonObj))
                                             {
                                                 resultJson.Add(name, jsonObj);
                                                 continue;
                                             }
-                                            if (QXSQLToJson.TryConvertToJson<JsonArray>(jsonValue.Value.value.GetValue<string>(), out var jsonArray))
+                                            if (QXSQLToJson.TryConvertToJson<JsonArray>(jsonValue.Value.Value.GetValue<string>(), out var jsonArray))
                                             {
                                                 resultJson.Add(name, jsonArray);
                                                 continue;
                                             }
-                                            resultJson.Add(name, jsonValue?.value);
+                                            resultJson.Add(name, jsonValue?.Value);
                                             continue;
                                         }
                                     }
-                                    resultJson.Add(name, jsonValue?.value);
+                                    resultJson.Add(name, jsonValue?.Value);
                                 }
                             }
                         }
@@ -181,25 +181,25 @@ namespace NorveFen.Extensions
                                         var jsonValue = QXSQLToJson.CreateJsonValue(dbr, nameIndex, opt.NullAsEmptyString);
                                         if (jsonValue != null)
                                         {
-                                            if (jsonValue.Value.type == QXDBType.Json || jsonValue.Value.type == QXDBType.JsonB)
+                                            if (jsonValue.Value.DBType == QXDBType.Json || jsonValue.Value.DBType == QXDBType.JsonB)
                                             {
-                                                if (QXSQLToJson.TryConvertToJson<JsonObject>(jsonValue.Value.value.GetValue<string>(), out var jsonObj))
+                                                if (QXSQLToJson.TryConvertToJson<JsonObject>(jsonValue.Value.Value.GetValue<string>(), out var jsonObj))
                                                 {
                                                     jsonObject.Add(jsonName, jsonObj);
                                                     continue;
                                                 }
-                                                if (QXSQLToJson.TryConvertToJson<JsonArray>(jsonValue.Value.value.GetValue<string>(), out var jsonArray))
+                                                if (QXSQLToJson.TryConvertToJson<JsonArray>(jsonValue.Value.Value.GetValue<string>(), out var jsonArray))
                                                 {
                                                     jsonObject.Add(jsonName, jsonArray);
                                                     continue;
                                                 }
-                                                jsonObject.Add(jsonName, jsonValue?.value);
+                                                jsonObject.Add(jsonName, jsonValue?.Value);
                                                 continue;
                                             }
                                         }
                                         // Mapped names must be distinct, since Add throws when two
                                         // keys map to the same output name.
-                                        jsonObject.Add(jsonName, jsonValue?.value);
+                                        jsonObject.Add(jsonName, jsonValue?.Value);
                                     }
 
                                 }
@@ -218,23 +218,23 @@ namespace NorveFen.Extensions
                                     var jsonValue = QXSQLToJson.CreateJsonValue(dbr, i, opt.NullAsEmptyString);
                                     if (jsonValue != null)
                                     {
-                                        if (jsonValue.Value.type == QXDBType.Json || jsonValue.Value.type == QXDBType.JsonB)
+                                        if (jsonValue.Value.DBType == QXDBType.Json || jsonValue.Value.DBType == QXDBType.JsonB)
                                         {
-                                            if (QXSQLToJson.TryConvertToJson<JsonObject>(jsonValue.Value.value.GetValue<string>(), out var jsonObj))
+                                            if (QXSQLToJson.TryConvertToJson<JsonObject>(jsonValue.Value.Value.GetValue<string>(), out var jsonObj))
                                             {
                                                 jsonObject.Add(name, jsonObj);
                                                 continue;
                                             }
-                                            if (QXSQLToJson.TryConvertToJson<JsonArray>(jsonValue.Value.value.GetValue<string>(), out var jsonArray))
+                                            if (QXSQLToJson.TryConvertToJson<JsonArray>(jsonValue.Value.Value.GetValue<string>(), out var jsonArray))
                                             {
                                                 jsonObject.Add(name, jsonArray);
                                                 continue;
                                             }
-                                            jsonObject.Add(name, jsonValue?.value);
+                                            jsonObject.Add(name, jsonValue?.Value);
                                             continue;
                                         }
                                     }
-                                    jsonObject.Add(name, jsonValue?.value);
+                                    jsonObject.Add(name, jsonValue?.Value);
                                 }
                             }
                             // A row is added only after all its columns are processed, so the

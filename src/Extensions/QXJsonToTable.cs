@@ -525,7 +525,7 @@ public class QXJsonToTable
                 {
                     m.Add(colName, "datetime('now')", QXDBType.None);
                 }
-                if (this.QXDb.DBServer == QXDBServer.SQLServer || this.QXDb.DBServer == QXDBServer.Unknonw)
+                if (this.QXDb.DBServer == QXDBServer.SQLServer || this.QXDb.DBServer == QXDBServer.Default)
                 {
                     m.Add(colName, "getdate()", QXDBType.None);
                 }
@@ -541,7 +541,7 @@ public class QXJsonToTable
                 {
                     m.Add(colName, "date('now')", QXDBType.None);
                 }
-                if (this.QXDb.DBServer == QXDBServer.SQLServer || this.QXDb.DBServer == QXDBServer.Unknonw)
+                if (this.QXDb.DBServer == QXDBServer.SQLServer || this.QXDb.DBServer == QXDBServer.Default)
                 {
                     m.Add(colName, "CONVERT(date, getdate())", QXDBType.None);
                 }
@@ -549,7 +549,7 @@ public class QXJsonToTable
             }
             // 取得既有 table 的 column 資料型態
             QXDBType enumColType = m.TableSchema!.GetColumnDBType(colName);
-            if (enumColType == QXDBType.Unknown || string.IsNullOrEmpty(colName)) {
+            if (enumColType == QXDBType.None || string.IsNullOrEmpty(colName)) {
                 return;
             }
             // A null node means the key was absent or held JSON null; either way the column is

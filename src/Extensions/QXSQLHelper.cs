@@ -1,4 +1,3 @@
-using NorveFen.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
