@@ -97,7 +97,7 @@ namespace NorveFen
                     Guid value = dbr.GetGuid(index);
                     result = value.ToString();
                 }
-                else if (type == "datetime" || type == "timestamp" || type == "timestamptz")
+                else if (type == "datetime" || type.StartsWith("timestamp"))
                 {
                     DateTime value = dbr.GetDateTime(index);
 

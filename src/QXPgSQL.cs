@@ -494,14 +494,13 @@ public class QXPgSQl : QXDBConnection
             var rd = await cmd.ExecuteReaderAsync();
             if (rd != null)
             {
-                // readAction runs only when there are rows, and the reader is closed only on that
-                // path; an empty reader is left open.
+                // readAction runs only when there are rows; the reader is closed on both paths.
                 if (rd.HasRows)
                 {
                     await readAction(rd);
-
-                    rd.Close();
                 }
+
+                rd.Close();
             }
 
             return 1;

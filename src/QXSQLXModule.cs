@@ -335,9 +335,10 @@ public static class QXDBField
                     return ret;
             }
 
-            // Non-numeric strings of any other type are quoted; numeric strings such as "1.5e3"
-            // pass through unquoted.
-            if (value is string sValue && !IsNumericLiteral(sValue))
+            // A string of type None is an SQL expression such as CURRENT_TIMESTAMP and goes in as
+            // it is. Non-numeric strings of any other type are quoted; numeric strings such as
+            // "1.5e3" pass through unquoted.
+            if (value is string sValue && type != QXDBType.None && !IsNumericLiteral(sValue))
                 return "'" + sValue.Replace("'", "''") + "'";
 
             return value.ToString()!;

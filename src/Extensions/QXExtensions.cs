@@ -152,7 +152,7 @@ public class QXDataPack
         else if (kvp.Type == QXDataPackType.Date)
         {
             Buffer.WriteByte(0xD8);
-            DateOnly dt = DateOnly.FromDateTime(Convert.ToDateTime(data));
+            DateOnly dt = data is DateOnly date ? date : DateOnly.FromDateTime(Convert.ToDateTime(data));
             // Date is stored as the ticks of midnight on that day, so 2024-03-05 14:30 is written
             // the same as 2024-03-05 00:00.
             Buffer.Write(BitConverter.GetBytes(dt.ToDateTime(default).Ticks));
@@ -569,7 +569,7 @@ public class QXSQLToDataPack
 
     /// <summary>
     /// Maps each reader column to a pack type and writes the header. Database types with no mapping
-    /// become None, and the AddData note above says what None does to a row. A column with an empty
+    /// are packed as String, the text that AddData writes through Convert.ToString. A column with an empty
     /// name is left out of the header, but TryGetDataPack still writes a value for it by name, and
     /// AddData ignores that name since it cannot be found.
     /// </summary>
@@ -585,7 +585,7 @@ public class QXSQLToDataPack
             if (!string.IsNullOrEmpty(colName))
             {
                 #region
-                QXDataPackType colType = QXDataPackType.None;
+                QXDataPackType colType = QXDataPackType.String;
                 switch (type)
                 {
                     // Tinyint widens to Int16, while Numeric and Money narrow to Double, so a

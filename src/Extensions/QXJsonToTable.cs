@@ -613,7 +613,7 @@ public class QXJsonToTable
                 }
                 else if (enumColType == QXDBType.Date)
                 {
-                    m.Add(colName, QXJsonNode.ToDateOnly(jsonValue), QXDBType.Date);
+                    m.Add(colName, QXJsonNode.ToDateOnly(jsonValue)?.ToDateTime(TimeOnly.MinValue), QXDBType.Date);
                 }
                 else
                 {
