@@ -21,7 +21,7 @@ public class ReadTests
     private const string Row = "(1, 'Ann', '2024-06-07 08:09:10', '2024-06-07', 1234.5, 1, 'b6a7e1c4-4f0e-4c57-9d5e-2f6f3a2c1d10', 9000000000, true, null)";
 
     [Fact]
-    public void QXDBRowReadsTypedValues()
+    public void ReadsRowsTypedAndIntoModels()
     {
         using var t = new TestDb(QXDBServer.PostgreSQL, Columns);
         t.DB.ExeSQLCommand($"insert into {t.Table} values {Row}");
@@ -43,16 +43,6 @@ public class ReadTests
         Assert.Equal("07-06-2024 08:09:10", QXDBRow.GetFieldValueDateTimeStr(ref dbr, "seen"));
         Assert.True(QXDBRow.GetFieldValueBool(ref dbr, "flag"));
         Assert.Equal(Guid.Parse("b6a7e1c4-4f0e-4c57-9d5e-2f6f3a2c1d10"), QXDBRow.GetFieldValueGUID(ref dbr, "uid"));
-        dbr.Close();
-    }
-
-    [Fact]
-    public void QXModelBuilderFillsModelsByFieldName()
-    {
-        using var t = new TestDb(QXDBServer.PostgreSQL, Columns);
-        t.DB.ExeSQLCommand($"insert into {t.Table} values {Row}");
-        DbDataReader dbr = t.DB.GetDataReader($"select * from {t.Table}")!;
-        Assert.True(dbr.Read());
 
         Person person = QXModelBuilder.Get<Person>(ref dbr);
         var filled = new Person();
