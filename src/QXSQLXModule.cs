@@ -140,11 +140,11 @@ public static class QXDBTypeConvert
         {
             ret = QXDBType.Text;
         }
-        else if (string.Compare("varchar", columnType, true) == 0)
+        else if (columnType.StartsWith("varchar", StringComparison.CurrentCultureIgnoreCase))
         {
             ret = QXDBType.Text;
         }
-        else if (string.Compare("nvarchar", columnType, true) == 0)
+        else if (columnType.StartsWith("nvarchar", StringComparison.CurrentCultureIgnoreCase))
         {
             ret = QXDBType.Text;
         }

@@ -59,6 +59,17 @@ public class ReadTests
             Assert.True(p.Active);
             Assert.Equal(Guid.Parse("b6a7e1c4-4f0e-4c57-9d5e-2f6f3a2c1d10"), p.Uid);
         }
+
+        // SQLite's reader names the type with its length: varchar(20).
+        using var lite = new TestDb(QXDBServer.SQLite, "id int, name varchar(20)");
+        lite.DB.ExeSQLCommand($"insert into {lite.Table} values (1, 'Ann')");
+        DbDataReader liteRow = lite.DB.GetDataReader($"select * from {lite.Table}")!;
+        Assert.True(liteRow.Read());
+        var liteFilled = new Person();
+        Assert.True(QXModelBuilder.Fill(ref liteFilled, ref liteRow));
+        Assert.Equal("Ann", liteFilled.UserName);
+        Assert.Equal("Ann", QXModelBuilder.Get<Person>(ref liteRow).UserName);
+        liteRow.Close();
     }
 
     [Fact]
