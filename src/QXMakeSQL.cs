@@ -449,11 +449,15 @@ namespace NorveFen
                     object colValue = ColumnList[i].Value;
                     if (colType == QXDBType.None || colType == QXDBType.Json || colType == QXDBType.JsonB)
                     {
+                         string? defType = TableSchema?.GetColumn(colName)?.SourceDBType;
                          var values = "";
                          if (colType != QXDBType.None && QXdb.DBConnection.DBServer == QXDBServer.PostgreSQL)
                          {
                             values = QXDBField.PreparePGJsonFieldForSave(colValue, colType);
 
+                         }else if( colType == QXDBType.None && string.IsNullOrEmpty(defType) == false && defType.ToLower() == "point" && QXdb.DBConnection.DBServer == QXDBServer.PostgreSQL )
+                         {
+                            values = "POINT" + ((NpgsqlTypes.NpgsqlPoint) colValue).ToString();
                          }else{
                             values = QXDBField.PrepareFieldForSave(colValue, colType);
                          }

@@ -296,7 +296,8 @@ public static class QXDBField
 {
     /// <summary>
     /// Null, DBNull, blank text and a default DateTime all become the unquoted word null. A value
-    /// of the wrong runtime type fails the cast, is logged, and also gives null.
+    /// of the wrong runtime type fails the cast, is logged, and also gives null; a Guid for a
+    /// Uniqueidentifier is written as its quoted text.
     /// </summary>
     public static string PrepareFieldForSave(object? value, QXDBType type)
     {
@@ -308,7 +309,7 @@ public static class QXDBField
         {
             if (type == QXDBType.Text || type == QXDBType.Uniqueidentifier)
             {
-                var fValue = (string)value;
+                var fValue = type == QXDBType.Uniqueidentifier && value is Guid ? value.ToString()! : (string)value;
                 fValue = fValue.Trim();
                 if (!string.IsNullOrEmpty(fValue))
                 {
@@ -321,14 +322,15 @@ public static class QXDBField
                     return ret;
             }
 
-            if (type == QXDBType.DateTime)
+            // A DateTime for a date column is written the same way; a date string is quoted below.
+            if (type == QXDBType.DateTime || (type == QXDBType.Date && value is DateTime))
             {
                 var fValue = (DateTime)value;
                 if (fValue != new DateTime())
                 {
-                    // A colon separates seconds from milliseconds, so a time of 13:05:09.123 is
-                    // written as '2020-01-02 13:05:09:123'.
-                    var s = fValue.ToString("yyyy-MM-dd HH:mm:ss:fff", System.Globalization.CultureInfo.CreateSpecificCulture("en"));
+                    // A time of 13:05:09.123 is written as '2020-01-02 13:05:09.123', a form that
+                    // every engine reads.
+                    var s = fValue.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.CreateSpecificCulture("en"));
                     return "'" + s + "'";
                 }
                 else

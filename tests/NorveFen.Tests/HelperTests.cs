@@ -20,7 +20,7 @@ public class HelperTests
 
         Assert.Equal("'O''Neil'", QXDBField.PrepareFieldForSave(" O'Neil ", QXDBType.Text));
         Assert.Equal("null", QXDBField.PrepareFieldForSave(" ", QXDBType.Text));
-        Assert.Equal("'2020-01-02 13:05:09:123'", QXDBField.PrepareFieldForSave(new DateTime(2020, 1, 2, 13, 5, 9, 123), QXDBType.DateTime));
+        Assert.Equal("'2020-01-02 13:05:09.123'", QXDBField.PrepareFieldForSave(new DateTime(2020, 1, 2, 13, 5, 9, 123), QXDBType.DateTime));
         Assert.Equal("1.5e3", QXDBField.PrepareFieldForSave("1.5e3", QXDBType.Int));
         Assert.Equal("'1,5'", QXDBField.PrepareFieldForSave("1,5", QXDBType.Int));
         Assert.Equal("CURRENT_TIMESTAMP", QXDBField.PrepareFieldForSave("CURRENT_TIMESTAMP", QXDBType.None));

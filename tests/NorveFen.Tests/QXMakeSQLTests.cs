@@ -7,10 +7,10 @@ public class QXMakeSQLTests
     [InlineData(QXDBServer.SQLite)]
     public async Task ReadsTheSchemaAndRunsInsertAndUpdate(QXDBServer server)
     {
-        using var t = new TestDb(server, "id {id}, name varchar(40), qty int, seen timestamp, born date");
+        using var t = new TestDb(server, "id {id}, name varchar(40), qty int, seen timestamp, born date, uid uuid");
 
         QXDBTbSchema schema = t.DB.GetTableSchema(t.Table);
-        Assert.Equal(5, schema.Count);
+        Assert.Equal(6, schema.Count);
         Assert.Equal(QXDBType.Text, schema.GetColumnDBType("NAME"));
         Assert.Equal(QXDBType.DateTime, schema.GetColumnDBType("seen"));
         Assert.Equal(QXDBType.None, schema.GetColumnDBType("missing"));
@@ -23,7 +23,7 @@ public class QXMakeSQLTests
         insert.AddCurrentDate("born");
         Assert.Equal(1, insert.IndexOf("QTY"));
         Assert.Equal(-1, insert.IndexOf("id"));
-        Assert.StartsWith($"insert into {t.Table}(name,qty,seen,born) values('O''Neil',3,'2024-06-07 08:09:00:000',", insert.GetInsertSQL());
+        Assert.StartsWith($"insert into {t.Table}(name,qty,seen,born) values('O''Neil',3,'2024-06-07 08:09:00.000',", insert.GetInsertSQL());
         insert.DumpParameter();
         Assert.Equal(1, await insert.ExecInsertAsync());
 
@@ -39,6 +39,25 @@ public class QXMakeSQLTests
         Assert.Equal(9, dbr.GetInt32(1));
         Assert.True(Math.Abs((dbr.GetDateTime(2) - DateTime.UtcNow).TotalHours) < 15);
         Assert.Equal(DateTime.UtcNow.Date, dbr.GetDateTime(3).Date, TimeSpan.FromDays(1));
+        dbr.Close();
+
+        // The SQL text, run as it is: a DateTime, a DateTime for a date column and a Guid.
+        Guid uid = Guid.NewGuid();
+        var text = new QXMakeSQL(t.Table, t.DB);
+        text.Add("id", 2, QXDBType.Int);
+        text.Add("seen", new DateTime(2025, 8, 9, 10, 11, 12, 345));
+        text.Add("born", new DateTime(2025, 8, 9));
+        Assert.Equal(1, t.DB.ExeSQLCommand(text.GetInsertSQL()));
+        text.Clear();
+        text.Add("born", new DateTime(2025, 8, 10));
+        text.Add("uid", uid);
+        Assert.Equal(1, t.DB.ExeSQLCommand(text.GetUpdateSQL("id=2")));
+
+        using var row = t.DB.GetDataReader($"select seen, born, cast(uid as text) from {t.Table} where id=2")!;
+        Assert.True(row.Read());
+        Assert.Equal(new DateTime(2025, 8, 9, 10, 11, 12, 345), row.GetDateTime(0));
+        Assert.Equal(new DateTime(2025, 8, 10), row.GetDateTime(1));
+        Assert.Equal(uid.ToString(), row.GetString(2));
     }
 
     [Fact]
@@ -56,7 +75,7 @@ public class QXMakeSQLTests
     }
 
     [Fact]
-    public async Task PostgreSQLReturnsTheReturningColumnAndInsertsPoints()
+    public async Task PostgreSQLReturnsTheReturningColumnAndWritesPoints()
     {
         using var t = new TestDb(QXDBServer.PostgreSQL, "id {id}, name varchar(40), place point");
 
@@ -73,6 +92,7 @@ public class QXMakeSQLTests
 
         var update = new QXMakeSQL(t.Table, t.DB);
         update.Add("name", "bob");
+        update.Add("place", new NpgsqlTypes.NpgsqlPoint(3, 4.5));
         update.SetReturningColumn("name");
         await update.ExecUpdateAsync("id = @id", [("@id", 1)]);
         using (var dbr = update.ReturningReader)
@@ -80,6 +100,6 @@ public class QXMakeSQLTests
             Assert.True(await dbr.ReadAsync());
             Assert.Equal("bob", dbr.GetString(0));
         }
-        Assert.Equal("(1.5,2)", t.Scalar($"select place::text from {t.Table}"));
+        Assert.Equal("(3,4.5)", t.Scalar($"select place::text from {t.Table}"));
     }
 }
