@@ -95,7 +95,7 @@ public class QXDataPack
             return;
         Buffer.WriteByte(0xC0);
     }
-    public async void AddData<T>(string colName, T data)
+    public void AddData<T>(string colName, T data)
     {
         var kvp = ObjectList.Find(item => item.Name == colName);
         if (kvp == null)
@@ -104,7 +104,7 @@ public class QXDataPack
         // counts markers against ObjectList positions shifted by one.
         if (kvp.Skip)
         {
-            await Console.Out.WriteLineAsync($"{nameof(AddData)}() Column {colName} is marked to skip.");
+            Console.WriteLine($"{nameof(AddData)}() Column {colName} is marked to skip.");
             return;
         }
         if (data == null)
@@ -162,10 +162,10 @@ public class QXDataPack
             Buffer.WriteByte(0xDA);
             // Convert.ToString turns a Guid or JSON value into text here. The length prefix is a
             // signed 16-bit count of UTF-8 bytes, so a value over 32767 bytes makes
-            // Convert.ToInt16 throw an OverflowException.
+            // Convert.ToInt16 throw an OverflowException to the caller.
             byte[] colBytes = Encoding.UTF8.GetBytes(Convert.ToString(data) ?? string.Empty);
-            await Buffer.WriteAsync(BitConverter.GetBytes(Convert.ToInt16(colBytes.Length)));
-            await Buffer.WriteAsync(colBytes, 0, colBytes.Length);
+            Buffer.Write(BitConverter.GetBytes(Convert.ToInt16(colBytes.Length)));
+            Buffer.Write(colBytes, 0, colBytes.Length);
         }
     }
     public void WriteEndOfLine()
@@ -689,9 +689,8 @@ public class QXSQLToDataPack
                                 else
                                 {
                                     Object obj = dbr.GetValue(i);
-                                    // AddData is async void and is not awaited. Its string writes
-                                    // use WriteAsync, which on a MemoryStream completes
-                                    // synchronously, so values land in order.
+                                    // A value AddData cannot pack, such as text over 32767 bytes,
+                                    // throws to the catch below.
                                     dataPack.AddData(colName, obj);
                                 }
                             }

@@ -29,9 +29,11 @@ namespace NorveFen.Extensions
             try
             {
                 // A caller-supplied connection object is used as is and left open for the caller;
-                // one created here is disposed below.
+                // one created here is disposed below. The usings close the reader and dispose
+                // that object also when a step throws.
                 var qxdb = qxdbParameter ?? new QXDB();
-                var dbr = await qxdb.GetDataReaderAsync(opt.SQL, opt.SqlParameters);
+                using QXDB? ownQxdb = qxdbParameter == null ? qxdb : null;
+                using var dbr = await qxdb.GetDataReaderAsync(opt.SQL, opt.SqlParameters);
                 if (dbr != null)
                 {
                     // The object is only created once rows exist, so a query that returns nothing
@@ -49,7 +51,8 @@ namespace NorveFen.Extensions
                                 foreach (var name in opt.MapColumns.Keys)
                                 {
                                     // A mapped name with no matching column makes the standard
-                                    // reader throw, so the whole call logs and returns null.
+                                    // reader throw, so the whole call logs and returns null, with
+                                    // the reader closed.
                                     var nameIndex = dbr.GetOrdinal(name);
                                     if (nameIndex >= 0)
                                     {
@@ -155,7 +158,8 @@ namespace NorveFen.Extensions
             try
             {
                 var qxdb = qxdbParameter ?? new QXDB();
-                var dbr = await qxdb.GetDataReaderAsync(opt.SQL, opt.SqlParameters);
+                using QXDB? ownQxdb = qxdbParameter == null ? qxdb : null;
+                using var dbr = await qxdb.GetDataReaderAsync(opt.SQL, opt.SqlParameters);
                 if (dbr != null)
                 {
                     // No rows gives null, not an empty array.

@@ -43,10 +43,8 @@ public class QXJsonNode
                 {
                     return xDate;
                 }
-                // ParseExact throws on a mismatch, so a string that fails both parses raises
-                // FormatException rather than returning null.
-                DateTime? value2 = DateTime.ParseExact(value, "yyyy-MM-dd\\THH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
-                if (value2.HasValue && !value2.Value.Equals(DateTime.MinValue))
+                // A string that fails both parses gives null.
+                if (DateTime.TryParseExact(value, "yyyy-MM-dd\\THH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime value2) && !value2.Equals(DateTime.MinValue))
                 {
                     return value2;
                 }
@@ -83,9 +81,8 @@ public class QXJsonNode
                 if (DateOnly.TryParse(value, out DateOnly xDate)) {
                     return xDate;
                 }
-                // As with ToDate, a failed ParseExact throws instead of returning null.
-                DateOnly? value2 = DateOnly.ParseExact(value, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
-                if (value2.HasValue && !value2.Value.Equals(DateOnly.MinValue))
+                // As with ToDate, a string that fails both parses gives null.
+                if (DateOnly.TryParseExact(value, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateOnly value2) && !value2.Equals(DateOnly.MinValue))
                 {
                     return value2;
                 }
@@ -103,8 +100,8 @@ public class QXJsonNode
         if (jnode == null) {
             return null;
         }
-        // Numeric strings such as "42" are parsed; others give null, while non-numeric, non-string
-        // nodes throw in GetValue.
+        // Numeric strings such as "42" are parsed; other strings, fractions, booleans and objects
+        // give null.
         if (jnode.GetValueKind() == JsonValueKind.String) {
             string? value = jnode.GetValue<string>();
             if (int.TryParse(value, out int result)) {
@@ -112,7 +109,7 @@ public class QXJsonNode
             }
             return null;
         }
-        return jnode.GetValue<int?>();
+        return jnode is JsonValue jvalue ? QXJsonValue.ToInt(jvalue) : null;
     }
     /// <summary>
     /// 將 JsonNode 轉換為 int? 型態 (泛型)( C# 7.0(含) 以上專用 )。
@@ -136,7 +133,7 @@ public class QXJsonNode
             }
             return default(T);
         }
-        return jnode.GetValue<T?>();
+        return jnode is JsonValue jvalue && jvalue.TryGetValue(out T? converted) ? converted : default(T);
     }
     /// <summary>
     /// 將 JsonNode 轉換為 long? 型態 ( C# 7.0(含) 以上專用 )。
@@ -158,7 +155,7 @@ public class QXJsonNode
             }
             return null;
         }
-        return jnode.GetValue<long?>();
+        return jnode is JsonValue jvalue ? QXJsonValue.ToInt64(jvalue) : null;
     }
     /// <summary>
     /// 將 JsonNode 轉換為 decimal? 型態 ( C# 7.0(含) 以上專用 )。
@@ -182,7 +179,7 @@ public class QXJsonNode
             }
             return null;
         }
-        return jnode?.GetValue<decimal?>();
+        return jnode is JsonValue jvalue ? QXJsonValue.ToDecimal(jvalue) : null;
     }
     /// <summary>
     /// 將 Json 值轉換為 string ( C# 7.0(含) 以上專用 )
@@ -191,8 +188,8 @@ public class QXJsonNode
     /// <returns>正確 string / 轉換失敗或節點為 null 則為 null</returns>
     public static string? ToString(JsonNode? jnode)
     {
-        // Only string nodes convert; numbers or booleans throw instead of returning null.
-        return jnode?.GetValue<string>();
+        // Only string nodes convert; numbers or booleans give null.
+        return jnode is JsonValue jvalue ? QXJsonValue.ToString(jvalue) : null;
     }
     /// <summary>
     /// 將 Json 型態轉換為 bool ( C# 7.0(含) 以上專用 )
@@ -215,6 +212,6 @@ public class QXJsonNode
             }
             return null;
         }
-        return jnode?.GetValue<bool?>();
+        return jnode is JsonValue jvalue ? QXJsonValue.ToBool(jvalue) : null;
     }
 }

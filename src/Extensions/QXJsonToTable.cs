@@ -473,9 +473,7 @@ public class QXJsonToTable
                         m.Clear();
                         foreach (KeyValuePair<string, string?> k in this.MapColNameList)
                         {
-                            // Unlike the other methods, this match is against the JSON key rather
-                            // than the column name.
-                            if (this.SkipColumnList.IndexOf(k.Value) != -1)
+                            if (this.SkipColumnList.IndexOf(k.Key) != -1)
                             {
                                 continue;
                             }
@@ -549,6 +547,10 @@ public class QXJsonToTable
             }
             // 取得既有 table 的 column 資料型態
             QXDBType enumColType = m.TableSchema!.GetColumnDBType(colName);
+            // The QXJsonNode helpers give null for a value they cannot convert. Only JSON null and
+            // an empty string stand for NULL, so any other null is an error.
+            object? Converted(object? value) => value != null || jsonValue!.ToJsonString() == "\"\"" ? value
+                : throw new InvalidCastException($"{jsonValue.ToJsonString()} does not convert to {enumColType}");
             if (enumColType == QXDBType.None || string.IsNullOrEmpty(colName)) {
                 return;
             }
@@ -591,42 +593,41 @@ public class QXJsonToTable
                 }
                 else
                 {
-                    // Numbers that do not fit in int, or fractional numbers, throw inside ToInt
-                    // and are caught below, so the column is omitted.
-                    m.Add(colName, QXJsonNode.ToInt(jsonValue), QXDBType.Int);
+                    // Numbers that do not fit in int, or fractional numbers, fail the conversion.
+                    m.Add(colName, Converted(QXJsonNode.ToInt(jsonValue)), QXDBType.Int);
                 }
             }
             else
             {
                 if (enumColType == QXDBType.BigInt)
                 {
-                    m.Add(colName, QXJsonNode.ToInt64(jsonValue), QXDBType.BigInt);
+                    m.Add(colName, Converted(QXJsonNode.ToInt64(jsonValue)), QXDBType.BigInt);
                 }
                 else if (enumColType == QXDBType.Money || enumColType == QXDBType.Numeric)
                 {
                     // Numeric columns are passed as Money typed values as well.
-                    m.Add(colName, QXJsonNode.ToDecimal(jsonValue), QXDBType.Money);
+                    m.Add(colName, Converted(QXJsonNode.ToDecimal(jsonValue)), QXDBType.Money);
                 }
                 else if (enumColType == QXDBType.DateTime)
                 {
-                    m.Add(colName, QXJsonNode.ToDate(jsonValue), QXDBType.DateTime);
+                    m.Add(colName, Converted(QXJsonNode.ToDate(jsonValue)), QXDBType.DateTime);
                 }
                 else if (enumColType == QXDBType.Date)
                 {
-                    m.Add(colName, QXJsonNode.ToDateOnly(jsonValue)?.ToDateTime(TimeOnly.MinValue), QXDBType.Date);
+                    m.Add(colName, Converted(QXJsonNode.ToDateOnly(jsonValue)?.ToDateTime(TimeOnly.MinValue)), QXDBType.Date);
                 }
                 else
                 {
-                    // Non-string JSON such as numbers or objects make GetValue<string> throw, so
-                    // these columns are dropped after logging.
-                    m.Add(colName, QXJsonNode.ToString(jsonValue),  QXDBType.Text);
+                    // Non-string JSON such as numbers or objects does not convert to text.
+                    m.Add(colName, Converted(QXJsonNode.ToString(jsonValue)),  QXDBType.Text);
                 }
             }
         }
         catch(Exception ex)
         {
-            // Conversion errors are only logged; the row is still written without this column.
+            // A conversion error fails the insert or update, which the caller sees.
             QXLog.AddErrLog("QXJsonToTable::AddValue() [" + colName + "] ->" + ex.Message);
+            throw;
         }
         
     }
@@ -657,8 +658,8 @@ public class QXJsonToTable
         }
         int returnValue = 0;
         foreach (string item in colName) {
-            // Map keys are looked up lower-cased, so mappings registered with upper-case column
-            // names in the source are not found.
+            // Constant items are stored lower-cased; map keys keep their case, so they are matched
+            // ignoring it.
             var lowerItem = item.ToLower();
             var findResult = m.SaveItemList
                 .Where(x => x.ColName == lowerItem)
@@ -670,7 +671,8 @@ public class QXJsonToTable
                 returnValue++;
             }
             // A column found in both lists is counted twice in the return value.
-            if (m.MapColNameList.TryGetValue(lowerItem, out var find)) {
+            var mapKey = m.MapColNameList.Keys.FirstOrDefault(x => string.Compare(x, item, true) == 0);
+            if (mapKey != null && m.MapColNameList.TryGetValue(mapKey, out var find)) {
                 this.Map(find!, lowerItem);
                 returnValue++;
             }

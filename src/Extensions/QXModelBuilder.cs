@@ -35,47 +35,47 @@ namespace NorveFen.Extensions
                     {
                         if (modelItem.Type == typeof(bool?) || modelItem.Type == typeof(bool))
                         {
-                            modelItem.PropertyInfo?.SetValue(obj, dbr.GetInt16(ordinal) > 0);
+                            SetValue(modelItem, obj, Convert.ToInt16(dbr.GetValue(ordinal)) > 0);
                         }
                         else
                         {
-                            modelItem.PropertyInfo?.SetValue(obj, dbr.GetInt16(ordinal));
+                            SetValue(modelItem, obj, Convert.ToInt16(dbr.GetValue(ordinal)));
                         }
                     }
                     else if (tpDBType == QXDBType.Int)
                     {
                         if (modelItem.Type == typeof(bool?) || modelItem.Type == typeof(bool))
                         {
-                            modelItem.PropertyInfo?.SetValue(obj, dbr.GetInt32(ordinal) > 0);
+                            SetValue(modelItem, obj, dbr.GetInt32(ordinal) > 0);
                         }
                         else
                         {
-                            modelItem.PropertyInfo?.SetValue(obj, dbr.GetInt32(ordinal));
+                            SetValue(modelItem, obj, dbr.GetInt32(ordinal));
                         }
                     }
                     else if (tpDBType == QXDBType.BigInt)
                     {
-                        modelItem.PropertyInfo?.SetValue(obj, dbr.GetInt64(ordinal));
+                        SetValue(modelItem, obj, dbr.GetInt64(ordinal));
                     }
                     else if (tpDBType == QXDBType.Text)
                     {
-                        modelItem.PropertyInfo?.SetValue(obj, dbr.GetString(ordinal));
+                        SetValue(modelItem, obj, dbr.GetString(ordinal));
                     }
                     else if (tpDBType == QXDBType.DateTime)
                     {
-                        modelItem.PropertyInfo?.SetValue(obj, dbr.GetDateTime(ordinal));
+                        SetValue(modelItem, obj, dbr.GetDateTime(ordinal));
                     }
                     else if (tpDBType == QXDBType.Date)
                     {
-                        modelItem.PropertyInfo?.SetValue(obj, dbr.GetDateTime(ordinal).Date);
+                        SetValue(modelItem, obj, dbr.GetDateTime(ordinal).Date);
                     }
                     else if (tpDBType == QXDBType.Numeric || tpDBType == QXDBType.Money)
                     {
-                        modelItem.PropertyInfo?.SetValue(obj, dbr.GetDecimal(ordinal));
+                        SetValue(modelItem, obj, dbr.GetDecimal(ordinal));
                     }
                     else if (tpDBType == QXDBType.Uniqueidentifier)
                     {
-                        modelItem.PropertyInfo?.SetValue(obj, dbr.GetGuid(ordinal));
+                        SetValue(modelItem, obj, dbr.GetGuid(ordinal));
                     }
                 }
                 catch (Exception)
@@ -83,6 +83,16 @@ namespace NorveFen.Extensions
                 }
             }
             return obj;
+        }
+
+        /// <summary>
+        /// Converts the column value to the property's type, so a bigint column fills an int
+        /// property and a numeric one a double.
+        /// </summary>
+        private static void SetValue(QXDBModelItem modelItem, object? target, object value)
+        {
+            Type type = Nullable.GetUnderlyingType(modelItem.Type!) ?? modelItem.Type!;
+            modelItem.PropertyInfo?.SetValue(target, Convert.ChangeType(value, type));
         }
 
         public static bool TryGetModelItems<T>(out List<QXDBModelItem> modelItems) where T : new()
@@ -110,6 +120,7 @@ namespace NorveFen.Extensions
             {
                 return false;
             }
+            bool returnValue = true;
             foreach (var modelItem in modelItems)
             {
                 var fieldName = (modelItem.QXFieldName ?? modelItem.Name);
@@ -130,55 +141,57 @@ namespace NorveFen.Extensions
                     {
                         if (modelItem.Type == typeof(bool?) || modelItem.Type == typeof(bool))
                         {
-                            modelItem.PropertyInfo?.SetValue(modelData, dbr.GetInt16(ordinal) > 0);
+                            SetValue(modelItem, modelData, Convert.ToInt16(dbr.GetValue(ordinal)) > 0);
                         }
                         else
                         {
-                            modelItem.PropertyInfo?.SetValue(modelData, dbr.GetInt16(ordinal));
+                            SetValue(modelItem, modelData, Convert.ToInt16(dbr.GetValue(ordinal)));
                         }
                     }
                     else if (tpDBType == QXDBType.Int)
                     {
                         if (modelItem.Type == typeof(bool?) || modelItem.Type == typeof(bool))
                         {
-                            modelItem.PropertyInfo?.SetValue(modelData, dbr.GetInt32(ordinal) > 0);
+                            SetValue(modelItem, modelData, dbr.GetInt32(ordinal) > 0);
                         }
                         else
                         {
-                            modelItem.PropertyInfo?.SetValue(modelData, dbr.GetInt32(ordinal));
+                            SetValue(modelItem, modelData, dbr.GetInt32(ordinal));
                         }
                     }
                     else if (tpDBType == QXDBType.BigInt)
                     {
-                        modelItem.PropertyInfo?.SetValue(modelData, dbr.GetInt64(ordinal));
+                        SetValue(modelItem, modelData, dbr.GetInt64(ordinal));
                     }
                     else if (tpDBType == QXDBType.Text)
                     {
-                        modelItem.PropertyInfo?.SetValue(modelData, dbr.GetString(ordinal));
+                        SetValue(modelItem, modelData, dbr.GetString(ordinal));
                     }
                     else if (tpDBType == QXDBType.DateTime)
                     {
-                        modelItem.PropertyInfo?.SetValue(modelData, dbr.GetDateTime(ordinal));
+                        SetValue(modelItem, modelData, dbr.GetDateTime(ordinal));
                     }
                     else if (tpDBType == QXDBType.Date)
                     {
-                        modelItem.PropertyInfo?.SetValue(modelData, dbr.GetDateTime(ordinal).Date);
+                        SetValue(modelItem, modelData, dbr.GetDateTime(ordinal).Date);
                     }
                     else if (tpDBType == QXDBType.Numeric || tpDBType == QXDBType.Money)
                     {
-                        modelItem.PropertyInfo?.SetValue(modelData, dbr.GetDecimal(ordinal));
+                        SetValue(modelItem, modelData, dbr.GetDecimal(ordinal));
                     }
                     else if (tpDBType == QXDBType.Uniqueidentifier)
                     {
-                        modelItem.PropertyInfo?.SetValue(modelData, dbr.GetGuid(ordinal));
+                        SetValue(modelItem, modelData, dbr.GetGuid(ordinal));
                     }
                 }
                 catch (Exception)
                 {
+                    // A column missing from the reader, or a value the property cannot take.
+                    returnValue = false;
                 }
             }
             
-            return true;
+            return returnValue;
         }
     }
 }

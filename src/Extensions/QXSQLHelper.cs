@@ -25,32 +25,31 @@ namespace NorveFen.Extensions
             return text;
         }
 
+        // Quoted elements are joined one by one, so a comma inside an element stays in its value.
         public static string JoinString(
             string[] values, bool isQuoteString = true)
         {
-            var strRet = string.Join(",", values);
-            return isQuoteString ? strRet.Replace("'", "''").Replace(",", "','") : strRet;
+            return isQuoteString ? string.Join("','", values.Select(x => x?.Replace("'", "''"))) : string.Join(",", values);
         }
 
         public static string JoinString<T>(
             List<T> values, bool isQuoteString = true)
         {
-            var strRet = string.Join(",", values);
-            return isQuoteString ? strRet.Replace("'", "''").Replace(",", "','") : strRet;
+            return JoinString(values.Select(x => x?.ToString() ?? "").ToArray(), isQuoteString);
         }
 
         public static string MakeInOrEqSQL(string[] values,
             string colname = "", bool isQuoteString = true)
         {
-            var strRet = string.Join(",", values);
-            return MakeInOrEqSQL(strRet, colname, isQuoteString);
+            var text = JoinString(values, isQuoteString);
+            text = isQuoteString ? (values.Length > 1 ? $"in('{text}')" : $"='{text}'") : (text.IndexOf(",") != -1 ? $"in({text})" : $"={text}");
+            return string.IsNullOrEmpty(colname) ? text : colname + " " + text;
         }
 
         public static string MakeInOrEqSQL<T>(List<T> values,
             string colname = "", bool isQuoteString = true)
         {
-            var strRet = string.Join(",", values);
-            return MakeInOrEqSQL(strRet, colname, isQuoteString);
+            return MakeInOrEqSQL(values.Select(x => x?.ToString() ?? "").ToArray(), colname, isQuoteString);
         }
 
         public static string FillPrefix(string text, string prefix = "")

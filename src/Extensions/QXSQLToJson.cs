@@ -666,7 +666,7 @@ namespace NorveFen.Extensions
 
 			return dbType switch
 			{
-				QXDBType.Tinyint => (dbType, JsonValue.Create(dbr.GetInt16(f))),
+				QXDBType.Tinyint => (dbType, JsonValue.Create(dbr.GetByte(f))),
 				QXDBType.Smallint => (dbType, JsonValue.Create(dbr.GetInt16(f))),
 				QXDBType.Int => (dbType, JsonValue.Create(dbr.GetInt32(f))),
 				QXDBType.BigInt => (dbType, JsonValue.Create(dbr.GetInt64(f))),

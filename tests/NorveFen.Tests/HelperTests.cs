@@ -63,6 +63,12 @@ public class HelperTests
         Assert.Equal("x", QXJsonNode.ToString(json["s"]));
         Assert.Equal(new DateTime(2024, 6, 7, 8, 9, 10), QXJsonNode.ToDate(json["dt"]));
         Assert.Equal(new DateOnly(2024, 6, 7), QXJsonNode.ToDateOnly(json["day"]));
+        // A value that does not convert gives null.
+        JsonNode odd = JsonNode.Parse("""{"f": 1.5, "t": true, "s": "soon"}""")!;
+        Assert.Null(QXJsonNode.ToDate(odd["s"]));
+        Assert.Null(QXJsonNode.ToDateOnly(odd["s"]));
+        Assert.Null(QXJsonNode.ToInt(odd["f"]));
+        Assert.Null(QXJsonNode.ToInt(odd["t"]));
 
         Assert.Equal(5, QXJsonValue.ToInt(JsonValue.Create(5)));
         Assert.Null(QXJsonValue.ToInt(JsonValue.Create(5.5)));

@@ -34,6 +34,12 @@ public class QXDataPackTests
             "id=2,flag=,name=Bob,born=,qty=",
         ];
         Assert.Equal(expected, Read(pack));
+        // Text longer than the 16-bit length of the format fails the pack and is reported.
+        Assert.False(toPack.TryGetDataPack(o =>
+        {
+            o.SQL = "select @text as t";
+            o.Parameters = [("@text", new string('x', 40000))];
+        }, out _, out _));
 
         string file = Path.Combine(TestDb.Folder, t.Table + ".pack");
         await pack.WriteFileAsync(file);

@@ -27,6 +27,10 @@ public class QXJsonToTableTests
 
         Assert.Equal(1, await toTable.ExecInsertAsync(Obj("""{"id": 99, "userName": "ann", "active": true, "born": "2024-06-07"}""")));
         Assert.Equal(1, await toTable.ExecInsertAsync(JsonNode.Parse("""[{"userName": "bob", "active": false, "born": "2024-06-08"}, {"userName": "cid"}]""")!.AsArray()));
+        // A value that does not convert to its column fails the write.
+        await Assert.ThrowsAsync<Exception>(() => toTable.ExecInsertAsync(Obj("""{"userName": "eve", "active": 1.5}""")));
+        await Assert.ThrowsAsync<Exception>(() => toTable.ExecInsertAsync(Obj("""{"userName": "eve", "born": "soon"}""")));
+        Assert.Equal(0L, Convert.ToInt64(t.Scalar($"select count(*) from {t.Table} where name = 'eve'")));
 
         using (DbDataReader dbr = t.DB.GetDataReader($"select id, name, active, born, seen, made, note from {t.Table} order by name")!)
         {
