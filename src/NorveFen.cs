@@ -208,7 +208,7 @@ public class QXSQLite : QXDBConnection
                 QXLog.AddLog(sqlCommand).Wait();
             }
 
-            var dbCommand = new SQLiteCommand(sqlCommand, DBConnection);
+            using var dbCommand = new SQLiteCommand(sqlCommand, DBConnection);
             dbCommand.CommandTimeout = DBConnection.ConnectionTimeout;
             if (parameterList != null)
             {
@@ -253,7 +253,7 @@ public class QXSQLite : QXDBConnection
                 QXLog.AddLog(sqlCommand).Wait();
             }
 
-            var dbCommand = new SQLiteCommand(sqlCommand, DBConnection);
+            using var dbCommand = new SQLiteCommand(sqlCommand, DBConnection);
             dbCommand.CommandTimeout = DBConnection.ConnectionTimeout;
             if (parameterList != null)
             {
@@ -300,7 +300,7 @@ public class QXSQLite : QXDBConnection
                 await QXLog.AddLogAsync(sqlCommand);
             }
 
-            var dbCommand = new SQLiteCommand(sqlCommand, DBConnection)
+            using var dbCommand = new SQLiteCommand(sqlCommand, DBConnection)
             {
                 CommandTimeout = DBConnection.ConnectionTimeout
             };
@@ -395,7 +395,9 @@ public class QXSQLite : QXDBConnection
             QXLog.AddLog("Begin transaction").Wait();
         }
 
-        foreach (string sqlQuery in sqlArray)
+        // An item that is not a string fails its cast below and rolls the batch back like a
+        // failed statement.
+        foreach (object? item in sqlArray)
         {
             int retryCount = 0;
 
@@ -403,6 +405,7 @@ public class QXSQLite : QXDBConnection
             {
                 try
                 {
+                    string? sqlQuery = (string?)item;
                     // An empty entry is skipped and does not count as an error.
                     if (string.IsNullOrEmpty(sqlQuery))
                     {
@@ -429,22 +432,20 @@ public class QXSQLite : QXDBConnection
 
                     break;
                 }
-                catch (SQLiteException sex)
+                catch (Exception ex)
                 {
-                    // Error 1205 counts as a deadlock: the statement is retried after a one-second
-                    // pause inside the same transaction, and only other errors count toward
-                    // rollback.
-                    if (sex.ErrorCode == 1205)
+                    // A busy or locked database is retried after a one-second pause inside the
+                    // same transaction, and only other errors count toward rollback.
+                    if (ex is SQLiteException sex && (sex.ResultCode == SQLiteErrorCode.Busy || sex.ResultCode == SQLiteErrorCode.Locked))
                     {
-                        //1205-Deadlock 발생
                         retryCount++;
-                        QXLog.AddLog("ExecuteSQLArray()-->1205 Dead lock -->" + sqlQuery).Wait();
+                        QXLog.AddLog("ExecuteSQLArray()-->" + sex.ResultCode + " -->" + item).Wait();
                         Thread.Sleep(1000);
                         continue;
                     }
 
                     ++errCount;
-                    errorText = sex.Message;
+                    errorText = ex.Message;
 
                     break;
                 }
@@ -522,7 +523,7 @@ public class QXSQLite : QXDBConnection
                 await QXLog.AddLogAsync(sqlCommand);
             }
 
-            var dbCommand = new SQLiteCommand(sqlCommand, DBConnection)
+            using var dbCommand = new SQLiteCommand(sqlCommand, DBConnection)
             {
                 CommandTimeout = DBConnection.ConnectionTimeout
             };
@@ -930,7 +931,9 @@ public class QXSQLServer : QXDBConnection
             QXLog.AddLog("Begin transaction").Wait();
         }
 
-        foreach (string sqlQuery in sqlArray)
+        // An item that is not a string fails its cast below and rolls the batch back like a
+        // failed statement.
+        foreach (object? item in sqlArray)
         {
             int retryCount = 0;
 
@@ -938,6 +941,7 @@ public class QXSQLServer : QXDBConnection
             {
                 try
                 {
+                    string? sqlQuery = (string?)item;
                     // An empty entry is skipped and does not count as an error.
                     if (string.IsNullOrEmpty(sqlQuery))
                     {
@@ -963,22 +967,22 @@ public class QXSQLServer : QXDBConnection
 
                     break;
                 }
-                catch (SqlException sex)
+                catch (Exception ex)
                 {
-                    // Error number 1205 counts as a deadlock: the statement is retried after a
-                    // one-second pause inside the same transaction, and only other errors count
-                    // toward rollback.
-                    if (sex.Number == 1205)
+                    // ExeSQLCommand wraps the SqlException in a plain Exception. Error number 1205
+                    // counts as a deadlock: the statement is retried after a one-second pause
+                    // inside the same transaction, and only other errors count toward rollback.
+                    if (ex.InnerException is SqlException sex && sex.Number == 1205)
                     {
                         //1205-Deadlock 발생
                         retryCount++;
-                        QXLog.AddLog("ExecuteSQLArray()-->1205 Dead lock -->" + sqlQuery).Wait();
+                        QXLog.AddLog("ExecuteSQLArray()-->1205 Dead lock -->" + item).Wait();
                         Thread.Sleep(1000);
                         continue;
                     }
 
                     ++errCount;
-                    errorText = sex.Message;
+                    errorText = ex.Message;
 
                     break;
                 }

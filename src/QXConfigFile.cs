@@ -7,7 +7,7 @@ namespace NorveFen
     public class QXConfigFile
     {
         public bool IsEnableThreadSafe { get; set; } = false;
-        public int Count => ConfigValueList.Count;
+        public int Count => ConcurrentConfigValue.Count;
 
         [Obsolete("Use ConfigValue instead")]
         public SortedList<string, string> Values => ConfigValueList;
@@ -65,6 +65,8 @@ namespace NorveFen
 
                 if (JsonDocument.TryParseValue(ref reader, out JsonDocument? json))
                 {
+                    // The values are cloned below, so the document can be disposed at the end.
+                    using JsonDocument document = json;
                     JsonElement root = json.RootElement;
 
                     foreach (var prop in root.EnumerateObject())
@@ -80,7 +82,9 @@ namespace NorveFen
             }
             catch (Exception ex)
             {
+                // A missing or unreadable file, bad JSON or a repeated key fails the load.
                 QXLog.AddErrLog("QXConfig::LoadConfig()-->" + ex.Message);
+                return false;
             }
 
             return true;
@@ -113,6 +117,12 @@ namespace NorveFen
                         }
 
                         return (T?)Convert.ChangeType(textValue, typeof(T));
+                    }
+
+                    // Asked for as text, any other value gives its text, as Values holds it.
+                    if (typeof(T) == typeof(string))
+                    {
+                        return (T?)(object)element.ToString();
                     }
 
                     //数値の場合  

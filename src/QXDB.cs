@@ -423,8 +423,9 @@ namespace NorveFen
                 {
                     command = new NpgsqlCommand() as T;
                 }
-                else if (DBServer == QXDBServer.SQLServer)
+                else if (DBServer == QXDBServer.SQLServer || DBServer == QXDBServer.Default)
                 {
+                    // The constructors open SQL Server for Default too.
                     command = new SqlCommand() as T;
                 }
                 else if (DBServer == QXDBServer.SQLite)

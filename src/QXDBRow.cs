@@ -150,7 +150,8 @@ namespace NorveFen
             }
             else if (type == "bigint")
             {
-                result = (int)dbr.GetInt64(index);
+                // A value outside the int range throws instead of wrapping.
+                result = checked((int)dbr.GetInt64(index));
             }
 
             return result;

@@ -103,6 +103,8 @@ namespace NorveFen
                     }
                     else if (dataType == QXDBType.None && this.TableSchema.GetColumn(colNameLower) != null)
                     {
+                        // As above, a repeated Add replaces the value.
+                        ColumnList.RemoveAll(x => x.Name == colNameLower);
                         ColumnList.Add(new QXMakeSQLItem { Name = colNameLower, Value = colValue, Type = QXDBType.None });
                     }
                     else
@@ -281,7 +283,7 @@ namespace NorveFen
 
             ArgumentNullException.ThrowIfNull(this.QXdb, "QXDB is null");
             
-            DbCommand cmdInsert = QXdb.DBConnection.GetCommand();
+            using DbCommand cmdInsert = QXdb.DBConnection.GetCommand();
 
             ArgumentNullException.ThrowIfNull(cmdInsert, "DBCommand is null");
 
@@ -427,7 +429,7 @@ namespace NorveFen
 
             ArgumentNullException.ThrowIfNull(this.QXdb, "QXDB is null");
 
-            DbCommand cmd = QXdb.DBConnection.GetCommand();
+            using DbCommand cmd = QXdb.DBConnection.GetCommand();
 
             ArgumentNullException.ThrowIfNull(cmd, "DBCommand is null");
 

@@ -340,14 +340,16 @@ public class QXPgSQl : QXDBConnection
         if (WriteSQLLog)
             QXLog.AddLog("Begin transaction").Wait();
 
-        // Items must be strings; the foreach cast throws for any other element type.
-        foreach (string v in sqlArray)
+        // An item that is not a string fails its cast below and rolls the batch back like a
+        // failed statement.
+        foreach (object? item in sqlArray)
         {
             int deadLockCount = 0;
             while (true)
             {
                 try
                 {
+                    string? v = (string?)item;
                     if (string.IsNullOrEmpty(v))
                         break;
 
@@ -365,16 +367,16 @@ public class QXPgSQl : QXDBConnection
 
                     break;
                 }
-                catch (Exception e) when (e is NpgsqlException || e.InnerException is NpgsqlException)
+                catch (Exception e)
                 {
                     // ExeSQLCommand wraps every failure in a plain Exception, so the
                     // NpgsqlException is usually found in InnerException.
-                    var ex = e as NpgsqlException ?? (NpgsqlException)e.InnerException!;
-                    if (ex.ErrorCode == 1205) //Dead Lock
+                    var ex = e as NpgsqlException ?? e.InnerException as NpgsqlException;
+                    if (ex?.ErrorCode == 1205) //Dead Lock
                     {
                         deadLockCount++;
 
-                        QXLog.AddLog("ExecuteSQLArray()-->1205 Dead lock -->" + v).Wait();
+                        QXLog.AddLog("ExecuteSQLArray()-->1205 Dead lock -->" + item).Wait();
                         // Waits one second before retrying, which holds the calling thread while
                         // the transaction stays open.
                         Thread.Sleep(1000);
@@ -382,7 +384,7 @@ public class QXPgSQl : QXDBConnection
                     }
 
                     nErrorCount++;
-                    errorText = ex.Message;
+                    errorText = (ex ?? e).Message;
                     break;
                 }
             }
@@ -491,7 +493,8 @@ public class QXPgSQl : QXDBConnection
                 cmd.Transaction = DBTransaction;
 
 
-            var rd = await cmd.ExecuteReaderAsync();
+            // The using closes the reader also when readAction throws.
+            using var rd = await cmd.ExecuteReaderAsync();
             if (rd != null)
             {
                 // readAction runs only when there are rows; the reader is closed on both paths.

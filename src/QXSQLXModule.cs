@@ -45,8 +45,8 @@ public static class QXDBServerConvert
         if (string.IsNullOrEmpty(value) || string.Compare("default", value, true) == 0)
             return ret;
 
-        // Matching ignores case, so "SQLITE" and "sqlite" both give SQLite.
-        switch (value.ToLower())
+        // Matching ignores case in any culture, so "SQLITE" and "sqlite" both give SQLite.
+        switch (value.ToLowerInvariant())
         {
             case "sqlserver":
                 ret = QXDBServer.SQLServer;
@@ -343,7 +343,8 @@ public static class QXDBField
             if (value is string sValue && type != QXDBType.None && !IsNumericLiteral(sValue))
                 return "'" + sValue.Replace("'", "''") + "'";
 
-            return value.ToString()!;
+            // Numbers are written with a dot whatever the current culture, so 1.5m gives 1.5.
+            return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)!;
         }
         catch (Exception ex)
         {
@@ -522,10 +523,7 @@ public class QXDBColumn
 
         if (DBType == QXDBType.Text)
         {
-            // Unlike the other branches, this one writes the escaped text back to FieldValue, so
-            // calling Format twice doubles the quotes again.
-            FieldValue = FieldValue.Replace("'", "''");
-            ret = string.Format("'{0}'", FieldValue);
+            ret = string.Format("'{0}'", FieldValue.Replace("'", "''"));
         }
         else if (DBType == QXDBType.Uniqueidentifier)
         {

@@ -24,6 +24,16 @@ public class HelperTests
         Assert.Equal("1.5e3", QXDBField.PrepareFieldForSave("1.5e3", QXDBType.Int));
         Assert.Equal("'1,5'", QXDBField.PrepareFieldForSave("1,5", QXDBType.Int));
         Assert.Equal("CURRENT_TIMESTAMP", QXDBField.PrepareFieldForSave("CURRENT_TIMESTAMP", QXDBType.None));
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal("1.5", QXDBField.PrepareFieldForSave(1.5m, QXDBType.Numeric));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
         Assert.Equal("'{\"a\":\"O''N\"}'::json", QXDBField.PreparePGJsonFieldForSave("{\"a\":\"O'N\"}", QXDBType.Json));
         Assert.Equal(DBNull.Value, QXDBField.PrepareSqlParemeter("", QXDBType.Text));
 
@@ -33,6 +43,7 @@ public class HelperTests
         var name = new QXDBColumn { FieldName = "name", FieldValue = "O'N" };
         Assert.True(name.GetForSQLInsert(out string field, out string value));
         Assert.Equal(("name", "'O''N'"), (field, value));
+        Assert.Equal("'O''N'", name.Format());
         Assert.False(new QXDBColumn { IsManadatory = true }.VerifyField());
 
         Assert.Equal(QXDBType.DateTime, QXDBTypeConvert.GetDBType("timestamp with time zone"));

@@ -15,6 +15,8 @@ public class QXConfigAndLogTests
         Assert.Equal(5432, QXConfig.GetConfigValue<int>("port"));
         Assert.Equal(1.5, QXConfig.GetConfigValue<double>("ratio"));
         Assert.True(QXConfig.GetConfigValue<bool>("flag"));
+        Assert.Equal("True", QXConfig.GetConfigValue("flag"));
+        Assert.Equal("5432", QXConfig.GetConfigValue("port"));
         Assert.Null(QXConfig.GetConfigValue("missing"));
 
         QXConfig.UpdateConfigValue("port", 99);
@@ -29,6 +31,13 @@ public class QXConfigAndLogTests
         string notJson = Path.Combine(TestDb.Folder, "settings.txt");
         File.WriteAllText(notJson, "{}");
         Assert.Throws<Exception>(() => new QXConfigFile().LoadConfig(notJson));
+
+        // A file that does not load, or loads only in part, is reported.
+        string bad = Path.Combine(TestDb.Folder, "bad.json");
+        File.WriteAllText(bad, """{"name": 1, "a": 2, "NAME ": 3}""");
+        Assert.False(new QXConfigFile().LoadConfig(bad));
+        File.WriteAllText(bad, """{"name": """);
+        Assert.False(new QXConfigFile().LoadConfig(bad));
     }
 
     [Fact]

@@ -91,6 +91,10 @@ public class QXDBTests
         var failing = new ArrayList { $"insert into {t.Table} values (6)", $"insert into {t.Table} values (2)", $"insert into {t.Table} values (7)" };
         Assert.Equal(-100, t.DB.ExecuteSQLArray(failing, out errorText));
         Assert.NotEqual("", errorText);
+        // So does an item that is not a string, and the transaction is closed after it.
+        Assert.Equal(-100, t.DB.ExecuteSQLArray(new ArrayList { $"insert into {t.Table} values (8)", 9 }, out errorText));
+        Assert.NotEqual("", errorText);
+        Assert.Null(t.DB.DBConnection!.GetDbTransaction());
 
         Assert.Equal(4L, Convert.ToInt64(t.Scalar($"select count(*) from {t.Table}")));
         Assert.Equal(14L, Convert.ToInt64(t.Scalar($"select sum(id) from {t.Table}")));
@@ -133,8 +137,10 @@ public class QXDBTests
         }));
         Assert.Equal(["a", "b"], names);
 
-        // No rows: the reader is still closed, so the connection runs the next command.
+        // No rows, or a read that throws: the reader is still closed, so the connection runs the
+        // next command.
         Assert.Equal(1, await t.DB.ExePgSQLWithReturnAsync($"select name from {t.Table} where id = 0", _ => Task.CompletedTask));
+        await Assert.ThrowsAsync<Exception>(() => t.DB.ExePgSQLWithReturnAsync($"select name from {t.Table}", _ => throw new InvalidOperationException()));
         using (var dbr = (await t.DB.ExePgSQLWithReturnReaderAsync($"insert into {t.Table} values (@id, 'c') returning id", [("@id", 3)]))!)
         {
             Assert.True(await dbr.ReadAsync());
@@ -151,12 +157,18 @@ public class QXDBTests
     }
 
     [Fact]
-    public async Task OtherEnginesRefuseThePostgreSQLCalls()
+    public async Task OtherEnginesRefuseThePostgreSQLCallsAndGiveTheirNativeCommand()
     {
         using var t = new TestDb(QXDBServer.SQLite, "id int");
 
         await Assert.ThrowsAsync<Exception>(() => t.DB.ExePgSQLWithReturnAsync("select 1", _ => Task.CompletedTask));
         await Assert.ThrowsAsync<Exception>(() => t.DB.ExePgSQLWithReturnReaderAsync("select 1"));
         await Assert.ThrowsAsync<Exception>(() => t.DB.DBConnection!.ExePgSQLWithReturnReaderAsync("select 1"));
+
+        // The default engine is SQL Server, here one that is not there; its native command is
+        // still a SqlCommand on its connection.
+        using var sqlServer = new QXDB("Server=127.0.0.1,1;Connect Timeout=1", QXDBServer.Default);
+        var command = sqlServer.GetNativeCommand<Microsoft.Data.SqlClient.SqlCommand>();
+        Assert.Same(sqlServer.DBConnection!.GetConnection(), command!.Connection);
     }
 }
