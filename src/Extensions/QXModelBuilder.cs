@@ -35,47 +35,47 @@ namespace NorveFen.Extensions
                     {
                         if (modelItem.Type == typeof(bool?) || modelItem.Type == typeof(bool))
                         {
-                            SetValue(modelItem, obj, Convert.ToInt16(dbr.GetValue(ordinal)) > 0);
+                            modelItem.PropertyInfo?.SetValue(obj, Convert.ToInt16(dbr.GetValue(ordinal)) > 0);
                         }
                         else
                         {
-                            SetValue(modelItem, obj, Convert.ToInt16(dbr.GetValue(ordinal)));
+                            modelItem.PropertyInfo?.SetValue(obj, Convert.ToInt16(dbr.GetValue(ordinal)));
                         }
                     }
                     else if (tpDBType == QXDBType.Int)
                     {
                         if (modelItem.Type == typeof(bool?) || modelItem.Type == typeof(bool))
                         {
-                            SetValue(modelItem, obj, dbr.GetInt32(ordinal) > 0);
+                            modelItem.PropertyInfo?.SetValue(obj, dbr.GetInt32(ordinal) > 0);
                         }
                         else
                         {
-                            SetValue(modelItem, obj, dbr.GetInt32(ordinal));
+                            modelItem.PropertyInfo?.SetValue(obj, dbr.GetInt32(ordinal));
                         }
                     }
                     else if (tpDBType == QXDBType.BigInt)
                     {
-                        SetValue(modelItem, obj, dbr.GetInt64(ordinal));
+                        modelItem.PropertyInfo?.SetValue(obj, dbr.GetInt64(ordinal));
                     }
                     else if (tpDBType == QXDBType.Text)
                     {
-                        SetValue(modelItem, obj, dbr.GetString(ordinal));
+                        modelItem.PropertyInfo?.SetValue(obj, dbr.GetString(ordinal));
                     }
                     else if (tpDBType == QXDBType.DateTime)
                     {
-                        SetValue(modelItem, obj, dbr.GetDateTime(ordinal));
+                        modelItem.PropertyInfo?.SetValue(obj, dbr.GetDateTime(ordinal));
                     }
                     else if (tpDBType == QXDBType.Date)
                     {
-                        SetValue(modelItem, obj, dbr.GetDateTime(ordinal).Date);
+                        modelItem.PropertyInfo?.SetValue(obj, dbr.GetDateTime(ordinal).Date);
                     }
                     else if (tpDBType == QXDBType.Numeric || tpDBType == QXDBType.Money)
                     {
-                        SetValue(modelItem, obj, dbr.GetDecimal(ordinal));
+                        modelItem.PropertyInfo?.SetValue(obj, dbr.GetDecimal(ordinal));
                     }
                     else if (tpDBType == QXDBType.Uniqueidentifier)
                     {
-                        SetValue(modelItem, obj, dbr.GetGuid(ordinal));
+                        modelItem.PropertyInfo?.SetValue(obj, dbr.GetGuid(ordinal));
                     }
                 }
                 catch (Exception)
@@ -83,16 +83,6 @@ namespace NorveFen.Extensions
                 }
             }
             return obj;
-        }
-
-        /// <summary>
-        /// Converts the column value to the property's type, so a bigint column fills an int
-        /// property and a numeric one a double.
-        /// </summary>
-        private static void SetValue(QXDBModelItem modelItem, object? target, object value)
-        {
-            Type type = Nullable.GetUnderlyingType(modelItem.Type!) ?? modelItem.Type!;
-            modelItem.PropertyInfo?.SetValue(target, Convert.ChangeType(value, type));
         }
 
         public static bool TryGetModelItems<T>(out List<QXDBModelItem> modelItems) where T : new()
@@ -141,47 +131,47 @@ namespace NorveFen.Extensions
                     {
                         if (modelItem.Type == typeof(bool?) || modelItem.Type == typeof(bool))
                         {
-                            SetValue(modelItem, modelData, Convert.ToInt16(dbr.GetValue(ordinal)) > 0);
+                            modelItem.PropertyInfo?.SetValue(modelData, Convert.ToInt16(dbr.GetValue(ordinal)) > 0);
                         }
                         else
                         {
-                            SetValue(modelItem, modelData, Convert.ToInt16(dbr.GetValue(ordinal)));
+                            modelItem.PropertyInfo?.SetValue(modelData, Convert.ToInt16(dbr.GetValue(ordinal)));
                         }
                     }
                     else if (tpDBType == QXDBType.Int)
                     {
                         if (modelItem.Type == typeof(bool?) || modelItem.Type == typeof(bool))
                         {
-                            SetValue(modelItem, modelData, dbr.GetInt32(ordinal) > 0);
+                            modelItem.PropertyInfo?.SetValue(modelData, dbr.GetInt32(ordinal) > 0);
                         }
                         else
                         {
-                            SetValue(modelItem, modelData, dbr.GetInt32(ordinal));
+                            modelItem.PropertyInfo?.SetValue(modelData, dbr.GetInt32(ordinal));
                         }
                     }
                     else if (tpDBType == QXDBType.BigInt)
                     {
-                        SetValue(modelItem, modelData, dbr.GetInt64(ordinal));
+                        modelItem.PropertyInfo?.SetValue(modelData, dbr.GetInt64(ordinal));
                     }
                     else if (tpDBType == QXDBType.Text)
                     {
-                        SetValue(modelItem, modelData, dbr.GetString(ordinal));
+                        modelItem.PropertyInfo?.SetValue(modelData, dbr.GetString(ordinal));
                     }
                     else if (tpDBType == QXDBType.DateTime)
                     {
-                        SetValue(modelItem, modelData, dbr.GetDateTime(ordinal));
+                        modelItem.PropertyInfo?.SetValue(modelData, dbr.GetDateTime(ordinal));
                     }
                     else if (tpDBType == QXDBType.Date)
                     {
-                        SetValue(modelItem, modelData, dbr.GetDateTime(ordinal).Date);
+                        modelItem.PropertyInfo?.SetValue(modelData, dbr.GetDateTime(ordinal).Date);
                     }
                     else if (tpDBType == QXDBType.Numeric || tpDBType == QXDBType.Money)
                     {
-                        SetValue(modelItem, modelData, dbr.GetDecimal(ordinal));
+                        modelItem.PropertyInfo?.SetValue(modelData, dbr.GetDecimal(ordinal));
                     }
                     else if (tpDBType == QXDBType.Uniqueidentifier)
                     {
-                        SetValue(modelItem, modelData, dbr.GetGuid(ordinal));
+                        modelItem.PropertyInfo?.SetValue(modelData, dbr.GetGuid(ordinal));
                     }
                 }
                 catch (Exception)
