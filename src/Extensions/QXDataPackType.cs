@@ -8,19 +8,19 @@ namespace NorveFen.Extensions
     /// </summary>
     public enum QXDataPackType
     {
-        String      = (byte)'Ú',
-        Int16       = (byte)'Ñ',
-        Int32       = (byte)'Ò',
-        Int64       = (byte)'Ó',
-        Float       = (byte)'Ê',
-        Double      = (byte)'Ë',
-        Boolean     = (byte)'Ã',
-        Null        = (byte)'À',
-        DateTime    = (byte)'×',
-        Date        = (byte)'Ø',
+        String      = 0xDA,
+        Int16       = 0xD1,
+        Int32       = 0xD2,
+        Int64       = 0xD3,
+        Float       = 0xCA,
+        Double      = 0xCB,
+        Boolean     = 0xC3,
+        Null        = 0xC0,
+        DateTime    = 0xD7,
+        Date        = 0xD8,
         /// <summary>
         /// Zero sits outside the other tags' byte values, so it cannot be mistaken for a real type.
         /// </summary>
-        None        = (byte)0
+        None        = 0
     }
 }

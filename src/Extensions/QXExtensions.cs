@@ -68,7 +68,7 @@ public class QXDataPack
         {
             string col = kvp.Name;
             byte[] colNameBytes = Encoding.UTF8.GetBytes(col);
-            Buffer.WriteByte(0xDA);
+            Buffer.WriteByte((byte)QXDataPackType.String);
             // Convert.ToInt16 throws for a name longer than 32767 UTF-8 bytes.
             await Buffer.WriteAsync(BitConverter.GetBytes(Convert.ToInt16(colNameBytes.Length)));
             await Buffer.WriteAsync(colNameBytes, 0, colNameBytes.Length);
@@ -93,7 +93,7 @@ public class QXDataPack
         var col = ObjectList.Find(item => item.Name == colName);
         if (col == null)
             return;
-        Buffer.WriteByte(0xC0);
+        Buffer.WriteByte((byte)QXDataPackType.Null);
     }
     public void AddData<T>(string colName, T data)
     {
@@ -109,49 +109,49 @@ public class QXDataPack
         }
         if (data == null)
         {
-            Buffer.WriteByte(0xC0);
+            Buffer.WriteByte((byte)QXDataPackType.Null);
             return;
         }
         else if (kvp.Type == QXDataPackType.Boolean)
         {
-            Buffer.WriteByte(0xC3);
+            Buffer.WriteByte((byte)QXDataPackType.Boolean);
             Buffer.Write(BitConverter.GetBytes(Convert.ToBoolean(data)));
         }
         else if (kvp.Type == QXDataPackType.Int16)
         {
-            Buffer.WriteByte(0xD1);
+            Buffer.WriteByte((byte)QXDataPackType.Int16);
             Buffer.Write(BitConverter.GetBytes(Convert.ToInt16(data)));
         }
         else if (kvp.Type == QXDataPackType.Int32)
         {
-            Buffer.WriteByte(0xD2);
+            Buffer.WriteByte((byte)QXDataPackType.Int32);
             Buffer.Write(BitConverter.GetBytes(Convert.ToInt32(data)));
         }
         else if (kvp.Type == QXDataPackType.Int64)
         {
-            Buffer.WriteByte(0xD3);
+            Buffer.WriteByte((byte)QXDataPackType.Int64);
             Buffer.Write(BitConverter.GetBytes(Convert.ToInt64(data)));
         }
         else if (kvp.Type == QXDataPackType.Float)
         {
-            Buffer.WriteByte(0xCA);
+            Buffer.WriteByte((byte)QXDataPackType.Float);
             Buffer.Write(BitConverter.GetBytes(Convert.ToSingle(data)));
         }
         else if (kvp.Type == QXDataPackType.Double)
         {
-            Buffer.WriteByte(0xCB);
+            Buffer.WriteByte((byte)QXDataPackType.Double);
             Buffer.Write(BitConverter.GetBytes(Convert.ToDouble(data)));
         }
         else if (kvp.Type == QXDataPackType.DateTime)
         {
-            Buffer.WriteByte(0xD7);
+            Buffer.WriteByte((byte)QXDataPackType.DateTime);
             DateTime dt = Convert.ToDateTime(data);
             long ticks = dt.Ticks;
             Buffer.Write(BitConverter.GetBytes(ticks));
         }
         else if (kvp.Type == QXDataPackType.Date)
         {
-            Buffer.WriteByte(0xD8);
+            Buffer.WriteByte((byte)QXDataPackType.Date);
             DateOnly dt = data is DateOnly date ? date : DateOnly.FromDateTime(Convert.ToDateTime(data));
             // Date is stored as the ticks of midnight on that day, so 2024-03-05 14:30 is written
             // the same as 2024-03-05 00:00.
@@ -159,7 +159,7 @@ public class QXDataPack
         }
         else if (kvp.Type == QXDataPackType.String)
         {
-            Buffer.WriteByte(0xDA);
+            Buffer.WriteByte((byte)QXDataPackType.String);
             // Convert.ToString turns a Guid or JSON value into text here. The length prefix is a
             // signed 16-bit count of UTF-8 bytes, so a value over 32767 bytes makes
             // Convert.ToInt16 throw an OverflowException to the caller.
@@ -175,7 +175,7 @@ public class QXDataPack
     }
     public void WriteNull()
     {
-        Buffer.WriteByte(0xC0);
+        Buffer.WriteByte((byte)QXDataPackType.Null);
     }
     public async Task WriteFileAsync(String filename)
     {
@@ -490,49 +490,49 @@ public class QXDataPack
     }
     public static bool IsTypeMarker(byte byteValue)
     {
-        return byteValue == 0xDA || //String
-                byteValue == 0xD1 || //Int16
-                byteValue == 0xD2 || //Int32
-                byteValue == 0xD3 || //Int64
-                byteValue == 0xCA || //Float
-                byteValue == 0xCB || //Double
-                byteValue == 0xC3 || //Boolean
-                byteValue == 0xD7 || //DateTime
-                byteValue == 0xD8 || //Date
-                byteValue == 0xC0;   //Null
+        return byteValue == (byte)QXDataPackType.String ||
+                byteValue == (byte)QXDataPackType.Int16 ||
+                byteValue == (byte)QXDataPackType.Int32 ||
+                byteValue == (byte)QXDataPackType.Int64 ||
+                byteValue == (byte)QXDataPackType.Float ||
+                byteValue == (byte)QXDataPackType.Double ||
+                byteValue == (byte)QXDataPackType.Boolean ||
+                byteValue == (byte)QXDataPackType.DateTime ||
+                byteValue == (byte)QXDataPackType.Date ||
+                byteValue == (byte)QXDataPackType.Null;
     }
     public static bool TryGetMessagePackType(byte byteValue, out QXDataPackType messagePackType)
     {
         switch (byteValue)
         {
-            case 0xDA:
+            case (byte)QXDataPackType.String:
                 messagePackType = QXDataPackType.String;
                 return true;
-            case 0xD1:
+            case (byte)QXDataPackType.Int16:
                 messagePackType = QXDataPackType.Int16;
                 return true;
-            case 0xD2:
+            case (byte)QXDataPackType.Int32:
                 messagePackType = QXDataPackType.Int32;
                 return true;
-            case 0xD3:
+            case (byte)QXDataPackType.Int64:
                 messagePackType = QXDataPackType.Int64;
                 return true;
-            case 0xCA:
+            case (byte)QXDataPackType.Float:
                 messagePackType = QXDataPackType.Float;
                 return true;
-            case 0xCB:
+            case (byte)QXDataPackType.Double:
                 messagePackType = QXDataPackType.Double;
                 return true;
-            case 0xC3:
+            case (byte)QXDataPackType.Boolean:
                 messagePackType = QXDataPackType.Boolean;
                 return true;
-            case 0xC0:
+            case (byte)QXDataPackType.Null:
                 messagePackType = QXDataPackType.Null;
                 return true;
-            case 0xD7:
+            case (byte)QXDataPackType.DateTime:
                 messagePackType = QXDataPackType.DateTime;
                 return true;
-            case 0xD8:
+            case (byte)QXDataPackType.Date:
                 messagePackType = QXDataPackType.Date;
                 return true;
             default:
