@@ -436,10 +436,10 @@ public class QXSQLite : QXDBConnection
                 {
                     // A busy or locked database is retried after a one-second pause inside the
                     // same transaction, and only other errors count toward rollback.
-                    if (ex is SQLiteException sex && (sex.ResultCode == SQLiteErrorCode.Busy || sex.ResultCode == SQLiteErrorCode.Locked))
+                    if (ex is SQLiteException sqliteEx && (sqliteEx.ResultCode == SQLiteErrorCode.Busy || sqliteEx.ResultCode == SQLiteErrorCode.Locked))
                     {
                         retryCount++;
-                        QXLog.AddLog("ExecuteSQLArray()-->" + sex.ResultCode + " -->" + item).Wait();
+                        QXLog.AddLog("ExecuteSQLArray()-->" + sqliteEx.ResultCode + " -->" + item).Wait();
                         Thread.Sleep(1000);
                         continue;
                     }
@@ -972,7 +972,7 @@ public class QXSQLServer : QXDBConnection
                     // ExeSQLCommand wraps the SqlException in a plain Exception. Error number 1205
                     // counts as a deadlock: the statement is retried after a one-second pause
                     // inside the same transaction, and only other errors count toward rollback.
-                    if (ex.InnerException is SqlException sex && sex.Number == 1205)
+                    if (ex.InnerException is SqlException sqlEx && sqlEx.Number == 1205)
                     {
                         //1205-Deadlock 발생
                         retryCount++;

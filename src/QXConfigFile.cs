@@ -54,14 +54,14 @@ namespace NorveFen
             {
                 string data = File.ReadAllText(ConfigFileName);
 
-                ReadOnlySpan<byte> fileBom = Encoding.UTF8.GetBytes(data);
+                ReadOnlySpan<byte> fileBytes = Encoding.UTF8.GetBytes(data);
 
-                if (fileBom.StartsWith(bom))
+                if (fileBytes.StartsWith(bom))
                 {
-                    fileBom = fileBom.Slice(bom.Length);
+                    fileBytes = fileBytes.Slice(bom.Length);
                 }
 
-                Utf8JsonReader reader = new Utf8JsonReader(fileBom);
+                Utf8JsonReader reader = new Utf8JsonReader(fileBytes);
 
                 if (JsonDocument.TryParseValue(ref reader, out JsonDocument? json))
                 {

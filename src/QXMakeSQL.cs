@@ -557,9 +557,9 @@ namespace NorveFen
         {
             foreach (var item in ColumnList)
             {
-                string _type = QXDBTypeConvert.GetDBTypeText(item.Type);
-                string _value = item.Value == null ? "null" : item.Value.ToString();
-                QXLog.AddLog($"{item.Name},{_type},{_value}").Wait();
+                string typeText = QXDBTypeConvert.GetDBTypeText(item.Type);
+                string valueText = item.Value == null ? "null" : item.Value.ToString();
+                QXLog.AddLog($"{item.Name},{typeText},{valueText}").Wait();
             }
         }
 

@@ -46,9 +46,9 @@ public class QXPgSQl : QXDBConnection
             NpgsqlCommand cmd = new(sqlCommand, DBConnection) { CommandTimeout = DBConnection.ConnectionTimeout };
             if (parameterList != null)
             {
-                foreach (var list in parameterList)
+                foreach (var parameter in parameterList)
                 {
-                    cmd.Parameters.AddWithValue(list.Item1, list.Item2);
+                    cmd.Parameters.AddWithValue(parameter.Item1, parameter.Item2);
                 }
             }
             if (DBTransaction != null)
@@ -83,9 +83,9 @@ public class QXPgSQl : QXDBConnection
 
             if (parameterList != null)
             {
-                foreach (var list in parameterList)
+                foreach (var parameter in parameterList)
                 {
-                    cmd.Parameters.AddWithValue(list.Item1, list.Item2);
+                    cmd.Parameters.AddWithValue(parameter.Item1, parameter.Item2);
                 }
             }
             if (DBTransaction != null)
@@ -189,9 +189,9 @@ public class QXPgSQl : QXDBConnection
 
             if (parameterList != null)
             {
-                foreach (var list in parameterList)
+                foreach (var parameter in parameterList)
                 {
-                    cmd.Parameters.AddWithValue(list.Item1, list.Item2);
+                    cmd.Parameters.AddWithValue(parameter.Item1, parameter.Item2);
                 }
             }
             if (DBTransaction != null)
@@ -231,9 +231,9 @@ public class QXPgSQl : QXDBConnection
 
             if (parameterList != null)
             {
-                foreach (var list in parameterList)
+                foreach (var parameter in parameterList)
                 {
-                    cmd.Parameters.AddWithValue(list.Item1, list.Item2);
+                    cmd.Parameters.AddWithValue(parameter.Item1, parameter.Item2);
                 }
             }
             if (DBTransaction != null)
@@ -270,9 +270,9 @@ public class QXPgSQl : QXDBConnection
 
             if (parameterList != null)
             {
-                foreach (var list in parameterList)
+                foreach (var parameter in parameterList)
                 {
-                    cmd.Parameters.AddWithValue(list.Item1, list.Item2);
+                    cmd.Parameters.AddWithValue(parameter.Item1, parameter.Item2);
                 }
             }
             if (DBTransaction != null)
@@ -349,8 +349,8 @@ public class QXPgSQl : QXDBConnection
             {
                 try
                 {
-                    string? v = (string?)item;
-                    if (string.IsNullOrEmpty(v))
+                    string? sqlQuery = (string?)item;
+                    if (string.IsNullOrEmpty(sqlQuery))
                         break;
 
                     // A statement is tried at most six times: counts 0 through 5 run, and at 6 the
@@ -359,11 +359,11 @@ public class QXPgSQl : QXDBConnection
                     if (deadLockCount > 5)
                         break;
 
-                    int n = ExeSQLCommand(v);
+                    int count = ExeSQLCommand(sqlQuery);
                     // Negative results, such as -1 for statements that report no row count, are
                     // left out of the total.
-                    if (n > 0)
-                        nReturn += n;
+                    if (count > 0)
+                        nReturn += count;
 
                     break;
                 }
@@ -444,9 +444,9 @@ public class QXPgSQl : QXDBConnection
             NpgsqlCommand cmd = new(sqlCommand, DBConnection) { CommandTimeout = DBConnection.ConnectionTimeout };
             if (parameterList != null)
             {
-                foreach (var list in parameterList)
+                foreach (var parameter in parameterList)
                 {
-                    cmd.Parameters.AddWithValue(list.Item1, list.Item2);
+                    cmd.Parameters.AddWithValue(parameter.Item1, parameter.Item2);
                 }
             }
             if (DBTransaction != null)
@@ -484,9 +484,9 @@ public class QXPgSQl : QXDBConnection
 
             if (parameterList != null)
             {
-                foreach (var list in parameterList)
+                foreach (var parameter in parameterList)
                 {
-                    cmd.Parameters.AddWithValue(list.Item1, list.Item2);
+                    cmd.Parameters.AddWithValue(parameter.Item1, parameter.Item2);
                 }
             }
             if (DBTransaction != null)
@@ -536,9 +536,9 @@ public class QXPgSQl : QXDBConnection
 
             if (parameterList != null)
             {
-                foreach (var list in parameterList)
+                foreach (var parameter in parameterList)
                 {
-                    cmd.Parameters.AddWithValue(list.Item1, list.Item2);
+                    cmd.Parameters.AddWithValue(parameter.Item1, parameter.Item2);
                 }
             }
             if (DBTransaction != null)

@@ -383,8 +383,8 @@ public static class QXDBField
             if (!string.IsNullOrEmpty(value))
             {
                 value = value.Replace("'", "''");
-                string u = (type == QXDBType.Json ? "::json" : (type == QXDBType.JsonB ? "::jsonb" : ""));
-                return "'" + value + "'" + u;
+                string cast = (type == QXDBType.Json ? "::json" : (type == QXDBType.JsonB ? "::jsonb" : ""));
+                return "'" + value + "'" + cast;
             }
             else
                 return ret;
@@ -585,25 +585,25 @@ public class QXSQLiteDBFile
 
         DBFileName = dbFileName;
 
-        System.Data.SQLite.SQLiteConnection sq = new System.Data.SQLite.SQLiteConnection();
+        System.Data.SQLite.SQLiteConnection connection = new System.Data.SQLite.SQLiteConnection();
         // Replaces any connection string that was passed in, so its other settings are dropped.
         ConnectionString = "Data Source =" + DBFileName + ";Version = 3;";
-        sq.ConnectionString = ConnectionString;
+        connection.ConnectionString = ConnectionString;
 
-        var r = sq.OpenAsync();
+        var r = connection.OpenAsync();
         r.Wait();
 
         if (enableWAL)
         {
-            System.Data.SQLite.SQLiteCommand sc = new System.Data.SQLite.SQLiteCommand("PRAGMA journal_mode=WAL;", sq);
-            sc.ExecuteNonQuery();
+            System.Data.SQLite.SQLiteCommand command = new System.Data.SQLite.SQLiteCommand("PRAGMA journal_mode=WAL;", connection);
+            command.ExecuteNonQuery();
         }
 
 
-        sq.Close();
+        connection.Close();
         // Clearing the pool releases the file handle, so the file can be deleted or reopened right
         // away.
-        System.Data.SQLite.SQLiteConnection.ClearPool(sq);
+        System.Data.SQLite.SQLiteConnection.ClearPool(connection);
 
     }
 
@@ -628,10 +628,10 @@ public class QXSQLiteDBFile
         {
             try
             {
-                QXDBVerify dd = new();
-                dd.Connect(ConnectionString, QXDBServer.SQLite);
-                dd.ScriptFileName = scriptFileName;
-                dd.VerifyDatabase();
+                QXDBVerify verify = new();
+                verify.Connect(ConnectionString, QXDBServer.SQLite);
+                verify.ScriptFileName = scriptFileName;
+                verify.VerifyDatabase();
                 ret = true;
             }
             catch (Exception ex)

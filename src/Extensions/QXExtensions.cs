@@ -64,9 +64,9 @@ public class QXDataPack
     /// </summary>
     public async void WriteColumnName()
     {
-        foreach (var kvp in ObjectList)
+        foreach (var item in ObjectList)
         {
-            string col = kvp.Name;
+            string col = item.Name;
             byte[] colNameBytes = Encoding.UTF8.GetBytes(col);
             Buffer.WriteByte((byte)QXDataPackType.String);
             // Convert.ToInt16 throws for a name longer than 32767 UTF-8 bytes.
@@ -97,12 +97,12 @@ public class QXDataPack
     }
     public void AddData<T>(string colName, T data)
     {
-        var kvp = ObjectList.Find(item => item.Name == colName);
-        if (kvp == null)
+        var column = ObjectList.Find(item => item.Name == colName);
+        if (column == null)
             return;
         // A skipped column writes no byte, so its slot is missing from the row and the reader
         // counts markers against ObjectList positions shifted by one.
-        if (kvp.Skip)
+        if (column.Skip)
         {
             Console.WriteLine($"{nameof(AddData)}() Column {colName} is marked to skip.");
             return;
@@ -112,44 +112,44 @@ public class QXDataPack
             Buffer.WriteByte((byte)QXDataPackType.Null);
             return;
         }
-        else if (kvp.Type == QXDataPackType.Boolean)
+        else if (column.Type == QXDataPackType.Boolean)
         {
             Buffer.WriteByte((byte)QXDataPackType.Boolean);
             Buffer.Write(BitConverter.GetBytes(Convert.ToBoolean(data)));
         }
-        else if (kvp.Type == QXDataPackType.Int16)
+        else if (column.Type == QXDataPackType.Int16)
         {
             Buffer.WriteByte((byte)QXDataPackType.Int16);
             Buffer.Write(BitConverter.GetBytes(Convert.ToInt16(data)));
         }
-        else if (kvp.Type == QXDataPackType.Int32)
+        else if (column.Type == QXDataPackType.Int32)
         {
             Buffer.WriteByte((byte)QXDataPackType.Int32);
             Buffer.Write(BitConverter.GetBytes(Convert.ToInt32(data)));
         }
-        else if (kvp.Type == QXDataPackType.Int64)
+        else if (column.Type == QXDataPackType.Int64)
         {
             Buffer.WriteByte((byte)QXDataPackType.Int64);
             Buffer.Write(BitConverter.GetBytes(Convert.ToInt64(data)));
         }
-        else if (kvp.Type == QXDataPackType.Float)
+        else if (column.Type == QXDataPackType.Float)
         {
             Buffer.WriteByte((byte)QXDataPackType.Float);
             Buffer.Write(BitConverter.GetBytes(Convert.ToSingle(data)));
         }
-        else if (kvp.Type == QXDataPackType.Double)
+        else if (column.Type == QXDataPackType.Double)
         {
             Buffer.WriteByte((byte)QXDataPackType.Double);
             Buffer.Write(BitConverter.GetBytes(Convert.ToDouble(data)));
         }
-        else if (kvp.Type == QXDataPackType.DateTime)
+        else if (column.Type == QXDataPackType.DateTime)
         {
             Buffer.WriteByte((byte)QXDataPackType.DateTime);
             DateTime dt = Convert.ToDateTime(data);
             long ticks = dt.Ticks;
             Buffer.Write(BitConverter.GetBytes(ticks));
         }
-        else if (kvp.Type == QXDataPackType.Date)
+        else if (column.Type == QXDataPackType.Date)
         {
             Buffer.WriteByte((byte)QXDataPackType.Date);
             DateOnly dt = data is DateOnly date ? date : DateOnly.FromDateTime(Convert.ToDateTime(data));
@@ -157,7 +157,7 @@ public class QXDataPack
             // the same as 2024-03-05 00:00.
             Buffer.Write(BitConverter.GetBytes(dt.ToDateTime(default).Ticks));
         }
-        else if (kvp.Type == QXDataPackType.String)
+        else if (column.Type == QXDataPackType.String)
         {
             Buffer.WriteByte((byte)QXDataPackType.String);
             // Convert.ToString turns a Guid or JSON value into text here. The length prefix is a
@@ -327,75 +327,75 @@ public class QXDataPack
                             else if (messagePackType == QXDataPackType.Int16)
                             {
                                 lengthBytesCount = 2;
-                                byte[] ydBytes = new byte[lengthBytesCount];
-                                Buffer.Read(ydBytes, 0, lengthBytesCount);
+                                byte[] valueBytes = new byte[lengthBytesCount];
+                                Buffer.Read(valueBytes, 0, lengthBytesCount);
                                 if (item.Skip == false)
-                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, BitConverter.ToInt16(ydBytes, 0)));
+                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, BitConverter.ToInt16(valueBytes, 0)));
                             }
                             else if (messagePackType == QXDataPackType.Int32)
                             {
                                 lengthBytesCount = 4;
-                                byte[] ydBytes = new byte[lengthBytesCount];
-                                Buffer.Read(ydBytes, 0, lengthBytesCount);
+                                byte[] valueBytes = new byte[lengthBytesCount];
+                                Buffer.Read(valueBytes, 0, lengthBytesCount);
                                 if (item.Skip == false)
-                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, BitConverter.ToInt32(ydBytes, 0)));
+                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, BitConverter.ToInt32(valueBytes, 0)));
                             }
                             else if (messagePackType == QXDataPackType.Int64)
                             {
                                 lengthBytesCount = 8;
-                                byte[] ydBytes = new byte[lengthBytesCount];
-                                Buffer.Read(ydBytes, 0, lengthBytesCount);
+                                byte[] valueBytes = new byte[lengthBytesCount];
+                                Buffer.Read(valueBytes, 0, lengthBytesCount);
                                 if (item.Skip == false)
-                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, BitConverter.ToInt64(ydBytes, 0)));
+                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, BitConverter.ToInt64(valueBytes, 0)));
                             }
                             else if (messagePackType == QXDataPackType.Boolean)
                             {
                                 lengthBytesCount = 1;
-                                byte[] ydBytes = new byte[lengthBytesCount];
-                                Buffer.Read(ydBytes, 0, lengthBytesCount);
+                                byte[] valueBytes = new byte[lengthBytesCount];
+                                Buffer.Read(valueBytes, 0, lengthBytesCount);
                                 if (item.Skip == false)
-                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, BitConverter.ToBoolean(ydBytes, 0)));
+                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, BitConverter.ToBoolean(valueBytes, 0)));
                             }
                             else if (messagePackType == QXDataPackType.Float)
                             {
                                 lengthBytesCount = 4;
-                                byte[] ydBytes = new byte[lengthBytesCount];
-                                Buffer.Read(ydBytes, 0, lengthBytesCount);
+                                byte[] valueBytes = new byte[lengthBytesCount];
+                                Buffer.Read(valueBytes, 0, lengthBytesCount);
                                 if (item.Skip == false)
-                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, BitConverter.ToSingle(ydBytes, 0)));
+                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, BitConverter.ToSingle(valueBytes, 0)));
                             }
                             else if (messagePackType == QXDataPackType.Double)
                             {
                                 lengthBytesCount = 8;
-                                byte[] ydBytes = new byte[lengthBytesCount];
-                                Buffer.Read(ydBytes, 0, lengthBytesCount);
+                                byte[] valueBytes = new byte[lengthBytesCount];
+                                Buffer.Read(valueBytes, 0, lengthBytesCount);
                                 if (item.Skip == false)
-                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, BitConverter.ToDouble(ydBytes, 0)));
+                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, BitConverter.ToDouble(valueBytes, 0)));
                             }
                             else if (messagePackType == QXDataPackType.DateTime)
                             {
                                 lengthBytesCount = 8;
-                                byte[] ydBytes = new byte[lengthBytesCount];
-                                Buffer.Read(ydBytes, 0, lengthBytesCount);
+                                byte[] valueBytes = new byte[lengthBytesCount];
+                                Buffer.Read(valueBytes, 0, lengthBytesCount);
                                 if (item.Skip == false)
-                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, new DateTime(BitConverter.ToInt64(ydBytes, 0))));
+                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, new DateTime(BitConverter.ToInt64(valueBytes, 0))));
                             }
                             else if (messagePackType == QXDataPackType.Date)
                             {
                                 lengthBytesCount = 8;
-                                byte[] ydBytes = new byte[lengthBytesCount];
-                                Buffer.Read(ydBytes, 0, lengthBytesCount);
+                                byte[] valueBytes = new byte[lengthBytesCount];
+                                Buffer.Read(valueBytes, 0, lengthBytesCount);
                                 if (item.Skip == false)
-                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, new DateTime(BitConverter.ToInt64(ydBytes, 0))));
+                                    dataItems.Add(new QXDataPackItem(item.Name, messagePackType, new DateTime(BitConverter.ToInt64(valueBytes, 0))));
                             }
                             // A string reads a 2-byte signed length and then that many UTF-8
                             // bytes. A truncated string is dropped without an error and still
                             // takes up a column slot.
                             if (isString && (Buffer.Position + lengthBytesCount) <= Buffer.Length)
                             {
-                                byte[] ydBytes = new byte[lengthBytesCount];
-                                Buffer.Read(ydBytes, 0, lengthBytesCount);
-                                short stringLength = BitConverter.ToInt16(ydBytes, 0);
+                                byte[] valueBytes = new byte[lengthBytesCount];
+                                Buffer.Read(valueBytes, 0, lengthBytesCount);
+                                short stringLength = BitConverter.ToInt16(valueBytes, 0);
                                 if (Buffer.Position + stringLength <= Buffer.Length)
                                 {
                                     byte[] stringBytes = new byte[stringLength];
@@ -668,15 +668,15 @@ public class QXSQLToDataPack
                 {
                     if (dbr.HasRows)
                     {
-                        bool flag = true;
+                        bool isFirstRow = true;
                         while (dbr.Read())
                         {
-                            if (flag)
+                            if (isFirstRow)
                             {
                                 // The header is written on the first Read, so that a reader with
                                 // no rows leaves the buffer empty.
                                 this.PrepareColumn(ref dataPack, ref dbr);
-                                flag = false;
+                                isFirstRow = false;
                                 dataPack.SaveDataPosition();
                             }
                             for (int i = 0; i < dbr.FieldCount; i++)

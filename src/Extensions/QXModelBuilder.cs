@@ -30,8 +30,8 @@ namespace NorveFen.Extensions
                         continue;
                     }
 
-                    var tpDBType = QXDBTypeConvert.GetDBType(dbr.GetDataTypeName(ordinal));
-                    if (tpDBType == QXDBType.Tinyint || tpDBType == QXDBType.Smallint)
+                    var dbType = QXDBTypeConvert.GetDBType(dbr.GetDataTypeName(ordinal));
+                    if (dbType == QXDBType.Tinyint || dbType == QXDBType.Smallint)
                     {
                         if (modelItem.Type == typeof(bool?) || modelItem.Type == typeof(bool))
                         {
@@ -42,7 +42,7 @@ namespace NorveFen.Extensions
                             modelItem.PropertyInfo?.SetValue(obj, Convert.ToInt16(dbr.GetValue(ordinal)));
                         }
                     }
-                    else if (tpDBType == QXDBType.Int)
+                    else if (dbType == QXDBType.Int)
                     {
                         if (modelItem.Type == typeof(bool?) || modelItem.Type == typeof(bool))
                         {
@@ -53,27 +53,27 @@ namespace NorveFen.Extensions
                             modelItem.PropertyInfo?.SetValue(obj, dbr.GetInt32(ordinal));
                         }
                     }
-                    else if (tpDBType == QXDBType.BigInt)
+                    else if (dbType == QXDBType.BigInt)
                     {
                         modelItem.PropertyInfo?.SetValue(obj, dbr.GetInt64(ordinal));
                     }
-                    else if (tpDBType == QXDBType.Text)
+                    else if (dbType == QXDBType.Text)
                     {
                         modelItem.PropertyInfo?.SetValue(obj, dbr.GetString(ordinal));
                     }
-                    else if (tpDBType == QXDBType.DateTime)
+                    else if (dbType == QXDBType.DateTime)
                     {
                         modelItem.PropertyInfo?.SetValue(obj, dbr.GetDateTime(ordinal));
                     }
-                    else if (tpDBType == QXDBType.Date)
+                    else if (dbType == QXDBType.Date)
                     {
                         modelItem.PropertyInfo?.SetValue(obj, dbr.GetDateTime(ordinal).Date);
                     }
-                    else if (tpDBType == QXDBType.Numeric || tpDBType == QXDBType.Money)
+                    else if (dbType == QXDBType.Numeric || dbType == QXDBType.Money)
                     {
                         modelItem.PropertyInfo?.SetValue(obj, dbr.GetDecimal(ordinal));
                     }
-                    else if (tpDBType == QXDBType.Uniqueidentifier)
+                    else if (dbType == QXDBType.Uniqueidentifier)
                     {
                         modelItem.PropertyInfo?.SetValue(obj, dbr.GetGuid(ordinal));
                     }
@@ -126,8 +126,8 @@ namespace NorveFen.Extensions
                         continue;
                     }
 
-                    var tpDBType = QXDBTypeConvert.GetDBType(dbr.GetDataTypeName(ordinal));
-                    if (tpDBType == QXDBType.Tinyint || tpDBType == QXDBType.Smallint)
+                    var dbType = QXDBTypeConvert.GetDBType(dbr.GetDataTypeName(ordinal));
+                    if (dbType == QXDBType.Tinyint || dbType == QXDBType.Smallint)
                     {
                         if (modelItem.Type == typeof(bool?) || modelItem.Type == typeof(bool))
                         {
@@ -138,7 +138,7 @@ namespace NorveFen.Extensions
                             modelItem.PropertyInfo?.SetValue(modelData, Convert.ToInt16(dbr.GetValue(ordinal)));
                         }
                     }
-                    else if (tpDBType == QXDBType.Int)
+                    else if (dbType == QXDBType.Int)
                     {
                         if (modelItem.Type == typeof(bool?) || modelItem.Type == typeof(bool))
                         {
@@ -149,27 +149,27 @@ namespace NorveFen.Extensions
                             modelItem.PropertyInfo?.SetValue(modelData, dbr.GetInt32(ordinal));
                         }
                     }
-                    else if (tpDBType == QXDBType.BigInt)
+                    else if (dbType == QXDBType.BigInt)
                     {
                         modelItem.PropertyInfo?.SetValue(modelData, dbr.GetInt64(ordinal));
                     }
-                    else if (tpDBType == QXDBType.Text)
+                    else if (dbType == QXDBType.Text)
                     {
                         modelItem.PropertyInfo?.SetValue(modelData, dbr.GetString(ordinal));
                     }
-                    else if (tpDBType == QXDBType.DateTime)
+                    else if (dbType == QXDBType.DateTime)
                     {
                         modelItem.PropertyInfo?.SetValue(modelData, dbr.GetDateTime(ordinal));
                     }
-                    else if (tpDBType == QXDBType.Date)
+                    else if (dbType == QXDBType.Date)
                     {
                         modelItem.PropertyInfo?.SetValue(modelData, dbr.GetDateTime(ordinal).Date);
                     }
-                    else if (tpDBType == QXDBType.Numeric || tpDBType == QXDBType.Money)
+                    else if (dbType == QXDBType.Numeric || dbType == QXDBType.Money)
                     {
                         modelItem.PropertyInfo?.SetValue(modelData, dbr.GetDecimal(ordinal));
                     }
-                    else if (tpDBType == QXDBType.Uniqueidentifier)
+                    else if (dbType == QXDBType.Uniqueidentifier)
                     {
                         modelItem.PropertyInfo?.SetValue(modelData, dbr.GetGuid(ordinal));
                     }
