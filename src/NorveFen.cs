@@ -59,9 +59,7 @@ public class QXSQLite : QXDBConnection
             // While a transaction is open, every command must be enlisted in it, or the provider
             // rejects the command on that connection.
             if (DBTransaction != null) dbCommand.Transaction = DBTransaction;
-            var reader = dbCommand.ExecuteReader();
-
-            return reader;
+            return dbCommand.ExecuteReader();
         }
         catch (Exception ex)
         {
@@ -98,9 +96,7 @@ public class QXSQLite : QXDBConnection
             }
 
             if (DBTransaction != null) dbCommand.Transaction = DBTransaction;
-            var reader = await dbCommand.ExecuteReaderAsync();
-
-            return reader;
+            return await dbCommand.ExecuteReaderAsync();
         }
         catch (Exception ex)
         {
@@ -502,7 +498,6 @@ public class QXSQLite : QXDBConnection
 
     public override DbTransaction GetDbTransaction()
     {
-        if (DBTransaction == null) return null;
         return DBTransaction;
     }
 
@@ -610,9 +605,7 @@ public class QXSQLServer : QXDBConnection
             }
 
             if (DBTransaction != null) dbCommand.Transaction = DBTransaction;
-            var reader = dbCommand.ExecuteReader();
-
-            return reader;
+            return dbCommand.ExecuteReader();
         }
         catch (Exception ex)
         {
@@ -649,9 +642,7 @@ public class QXSQLServer : QXDBConnection
             }
 
             if (DBTransaction != null) dbCommand.Transaction = DBTransaction;
-            var reader = await dbCommand.ExecuteReaderAsync();
-
-            return reader;
+            return await dbCommand.ExecuteReaderAsync();
         }
         catch (Exception ex)
         {
@@ -1035,7 +1026,6 @@ public class QXSQLServer : QXDBConnection
 
     public override DbTransaction GetDbTransaction()
     {
-        if (DBTransaction == null) return null;
         return DBTransaction;
     }
 

@@ -130,13 +130,11 @@ namespace NorveFen
                     {
                         if (typeof(T) == typeof(int))
                         {
-                            int i = element.GetInt32();
-                            return (T?)(object)i;
+                            return (T?)(object)element.GetInt32();
                         }
                         else if (typeof(T) == typeof(double))
                         {
-                            double d = element.GetDouble();
-                            return (T?)(object)d;
+                            return (T?)(object)element.GetDouble();
                         }
 
                         return default(T);
@@ -145,8 +143,7 @@ namespace NorveFen
                     //true/false JSONの正式なフォーマットはfalse/true
                     if (element.ValueKind == JsonValueKind.True || element.ValueKind == JsonValueKind.False)
                     {
-                        bool b = element.GetBoolean();
-                        return (T?)(object)b;
+                        return (T?)(object)element.GetBoolean();
                     }
 
                     return (T?)(object)element;

@@ -65,8 +65,7 @@ namespace NorveFen
 
             DBConnection.DBServer = DBServer;
 
-            Task t = DBConnection.OpenAsync(ConnectionString);
-            t.Wait();
+            DBConnection.OpenAsync(ConnectionString).Wait();
         }
 
         /// <summary>
@@ -107,8 +106,7 @@ namespace NorveFen
 
             DBConnection.DBServer = DBServer;
 
-            Task t = DBConnection.OpenAsync(ConnectionString);
-            t.Wait();
+            DBConnection.OpenAsync(ConnectionString).Wait();
         }
 
         public void Dispose()
@@ -149,9 +147,7 @@ namespace NorveFen
 
             if (DBConnection.IsOpen())
             {
-                var dbr = await DBConnection.GetDataReaderAsync(sqlCommand, parameterList);
-
-                return dbr;
+                return await DBConnection.GetDataReaderAsync(sqlCommand, parameterList);
             }
 
             return null;
@@ -196,9 +192,7 @@ namespace NorveFen
         {
             if (DBConnection!.IsOpen())
             {
-                int affRows = await DBConnection.ExeSQLCommandAsync(sqlCommand, parameterList);
-
-                return affRows;
+                return await DBConnection.ExeSQLCommandAsync(sqlCommand, parameterList);
             }
 
             return 0;
@@ -271,9 +265,7 @@ namespace NorveFen
                 tableName = tableName.ToLower();
             }
 
-            QXDBTbSchema schema = new QXDBTbSchema(tableName, DBConnection);
-
-            return schema;
+            return new QXDBTbSchema(tableName, DBConnection);
         }
 
         /// <summary>
@@ -442,13 +434,13 @@ namespace NorveFen
                 {
                     DbConnection? dbc = DBConnection.GetConnection();
 
-                    command!.Connection = dbc;
-                    command!.CommandTimeout = dbc!.ConnectionTimeout;
+                    command.Connection = dbc;
+                    command.CommandTimeout = dbc!.ConnectionTimeout;
                     DbTransaction? trans = DBConnection.GetDbTransaction();
 
                     if (trans != null)
                     {
-                        command!.Transaction = trans;
+                        command.Transaction = trans;
                     }
                 }
             }
@@ -470,9 +462,7 @@ namespace NorveFen
 
             if (DBConnection.IsOpen())
             {
-                object? result = await DBConnection.ExeScalarAsync(sqlCommand, parameterList);
-
-                return result;
+                return await DBConnection.ExeScalarAsync(sqlCommand, parameterList);
             }
 
             return null;
@@ -518,9 +508,7 @@ namespace NorveFen
                         return null;
                     }
 
-                    object? result = await ExeScalarAsync(sqlCommand, parameterList);
-
-                    return result;
+                    return await ExeScalarAsync(sqlCommand, parameterList);
                 }
                 catch (Exception ex)
                 {

@@ -41,7 +41,7 @@ namespace NorveFen
 
             if (!dbr.IsDBNull(index))
             {
-                result = (Guid)dbr.GetGuid(index);
+                result = dbr.GetGuid(index);
             }
 
             return result;
@@ -275,7 +275,7 @@ namespace NorveFen
 
             if (!dbr.IsDBNull(index))
             {
-                result = (DateTime)dbr.GetDateTime(index);
+                result = dbr.GetDateTime(index);
             }
 
             return result;

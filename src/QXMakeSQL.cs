@@ -274,11 +274,9 @@ namespace NorveFen
         public async Task<int> ExecInsertAsync()
         {
             RowsAffeted = 0;
-            int  ret = 0 ;
-
             if( this.ColumnList.Count == 0)
             {
-                return ret;
+                return 0;
             }
 
             ArgumentNullException.ThrowIfNull(this.QXdb, "QXDB is null");
@@ -379,7 +377,7 @@ namespace NorveFen
                     await QXLog.AddLogAsync(insertSQL);
                     foreach (DbParameter item in cmdInsert.Parameters)
                     {
-                        await QXLog.AddLogAsync($"{item.ParameterName},{item.DbType.ToString()},{item.Value}");
+                        await QXLog.AddLogAsync($"{item.ParameterName},{item.DbType},{item.Value}");
                     }
                 }
                 cmdInsert.CommandText = insertSQL;
@@ -420,11 +418,9 @@ namespace NorveFen
         public async Task<int> ExecUpdateAsync(string whereCondition, List<(string, object)>? parameterList = null )
         {
             RowsAffeted = 0;
-            int ret = 0;
-
             if (ColumnList.Count == 0 || string.IsNullOrEmpty(whereCondition))
             {
-                return ret;
+                return 0;
             }
 
             ArgumentNullException.ThrowIfNull(this.QXdb, "QXDB is null");

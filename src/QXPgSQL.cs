@@ -56,9 +56,7 @@ public class QXPgSQl : QXDBConnection
 
             // The reader is handed to the caller open; the connection cannot run another command
             // until the caller closes it.
-            System.Data.Common.DbDataReader rs = cmd.ExecuteReader(CommandBehavior.Default);
-
-            return rs;
+            return cmd.ExecuteReader(CommandBehavior.Default);
         }
         catch (Exception ex)
         {
@@ -92,11 +90,7 @@ public class QXPgSQl : QXDBConnection
                 cmd.Transaction = DBTransaction;
 
             // The reader is returned open, as in GetDataReader, and the caller must dispose it.
-            NpgsqlDataReader rs = await cmd.ExecuteReaderAsync();
-
-
-
-            return rs;
+            return await cmd.ExecuteReaderAsync();
         }
         catch (Exception ex)
         {
@@ -425,9 +419,6 @@ public class QXPgSQl : QXDBConnection
     }
     public override DbTransaction? GetDbTransaction()
     {
-        if (DBTransaction == null)
-            return null;
-
         return DBTransaction;
     }
     public override async Task<object?> ExeScalarAsync(string sqlCommand, List<(string, object)>? parameterList = null)
@@ -452,8 +443,7 @@ public class QXPgSQl : QXDBConnection
             if (DBTransaction != null)
                 cmd.Transaction = DBTransaction;
 
-            var value = await cmd.ExecuteScalarAsync();
-            return value;
+            return await cmd.ExecuteScalarAsync();
         }
         catch (Exception ex)
         {
@@ -545,8 +535,7 @@ public class QXPgSQl : QXDBConnection
                 cmd.Transaction = DBTransaction;
 
 
-            var rd = await cmd.ExecuteReaderAsync();
-            return rd;
+            return await cmd.ExecuteReaderAsync();
         }
         catch (Exception ex)
         {

@@ -590,8 +590,7 @@ public class QXSQLiteDBFile
         ConnectionString = "Data Source =" + DBFileName + ";Version = 3;";
         connection.ConnectionString = ConnectionString;
 
-        var r = connection.OpenAsync();
-        r.Wait();
+        connection.OpenAsync().Wait();
 
         if (enableWAL)
         {

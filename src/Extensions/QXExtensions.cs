@@ -145,9 +145,7 @@ public class QXDataPack
         else if (column.Type == QXDataPackType.DateTime)
         {
             Buffer.WriteByte((byte)QXDataPackType.DateTime);
-            DateTime dt = Convert.ToDateTime(data);
-            long ticks = dt.Ticks;
-            Buffer.Write(BitConverter.GetBytes(ticks));
+            Buffer.Write(BitConverter.GetBytes(Convert.ToDateTime(data).Ticks));
         }
         else if (column.Type == QXDataPackType.Date)
         {

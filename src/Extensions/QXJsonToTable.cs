@@ -100,7 +100,7 @@ public class QXJsonToTable
     {
         // An existing mapping for the column is kept, so calling Map again with a different JSON
         // key does not replace it; UnMap first to change it.
-        if (!this.MapColNameList.TryGetValue(colName, out string? xName))
+        if (!this.MapColNameList.TryGetValue(colName, out _))
         {
             // SortedList keys are compared with the default string comparer, so "Col" and "col"
             // are distinct columns here, and columns are written in sorted order rather than in
@@ -120,7 +120,7 @@ public class QXJsonToTable
     public void Map(string jsonName, bool skipInsert = false)
     {
         // Here the JSON key doubles as the column name.
-        if (!this.MapColNameList.TryGetValue(jsonName, out string? xName))
+        if (!this.MapColNameList.TryGetValue(jsonName, out _))
         {
             this.MapColNameList.Add(jsonName, jsonName);
         }
