@@ -118,7 +118,7 @@ namespace NorveFen
         /// Gets Data Reader of the result set of the SQL query.
         /// With using this function, remember to close the Reader with Close() method.
         /// If protect column name(Order, Table, ... ) in MS SQL Server [Column]
-        /// In PostgreSQL is同じ;
+        /// The same holds in PostgreSQL.
         /// </summary>
         /// <param name="sqlCommand">SQL string.</param>
         /// <param name="parameterList">Parameters list.</param>
